@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Media.Imaging;
-using Microsoft.Xna.Framework.GamerServices;
 using System.Windows.Media;
 using Venetasoft.WP7;
 using System.Collections.Generic;

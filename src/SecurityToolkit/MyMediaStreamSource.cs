@@ -1,4 +1,3 @@
-using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Media;
 using PeteBrown.SilverlightC64.Media;
 using System;

@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Device.Location;
 using System.IO.IsolatedStorage;
 using System.Windows;
 using System.Windows.Threading;

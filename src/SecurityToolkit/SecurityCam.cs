@@ -239,7 +239,7 @@ namespace SecurityToolkit
                 _captureSource.VideoCaptureDevice = CaptureDeviceConfiguration.GetDefaultVideoCaptureDevice();
                 // Video is requested as 640 x 480 RGB at 10 frames per second, the size the
                 // captured images use.
-                _captureSource.VideoCaptureDevice.DesiredFormat = new VideoFormat(PixelFormatType.Format24bppRgb, 640, 480, 10);
+                _captureSource.VideoCaptureDevice.DesiredFormat = new VideoFormat(PixelFormatType.Format32bppArgb, 640, 480, 10);
                 _captureSource.AudioCaptureDevice = CaptureDeviceConfiguration.GetDefaultAudioCaptureDevice();
 
                 _videoSink = new MyVideoSink();

@@ -2,13 +2,10 @@ using System;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
 using System.Globalization;
 using Microsoft.Phone.Tasks;
-using Ralrevia.WP7;
 using UltimateRecorder;
 
 namespace SecurityToolkit

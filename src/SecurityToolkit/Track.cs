@@ -221,7 +221,7 @@ namespace SecurityToolkit
 
         #endregion
         
-        public Track(string filename, DateTimeOffset date, long size, int duration_sec)
+        public Track(string filename, DateTimeOffset date, long size, int duration_sec = 0)
         {
             _fileName = filename;
             _date = date;

@@ -5,8 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
-using System.Windows.Media.Animation;
 using Venetasoft.WP7;
 
 namespace SecurityToolkit

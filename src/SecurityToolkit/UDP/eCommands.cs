@@ -2,6 +2,7 @@ namespace SecurityToolkit.UDP
 {
     public enum eCommands : int
     {
+        eNone = -1,
         eKeepAlive = 0,
         eWhoAmI = 1,
         eDirRequest = 100,
