@@ -123,6 +123,9 @@ namespace UltimateRecorder
 
             // Phone-specific initialization
             InitializePhoneApplication();
+
+            // Checks the memory use every 5 seconds.
+            tmrMemoryChecker = new System.Threading.Timer(tmrCheckMemoryPeakCallBack, null, 5000, 5000);
         }
 
         #region Phone application initialization
