@@ -36,5 +36,24 @@ namespace UltimateRecorder.Tests
             Assert.InRange(dataBytes / 32000.0, 2, 5);
             Assert.Equal(dataBytes / 32000, seconds);
         }
+
+        [Fact]
+        public void LockDeactivationAndClosingReachThePageAndTheApp()
+        {
+            PhoneApp.Start(PhoneApp.MakeWav(10, 8000));
+            Assert.Contains("(locked)", PhoneApp.Do("lock"));
+            Assert.DoesNotContain("(locked)", PhoneApp.Do("unlock"));
+
+            PhoneApp.Do("tap record");
+            var screen = PhoneApp.Do("deactivate");
+            Assert.Contains("Ready", screen);
+            Assert.Contains("(deactivated)", screen);
+            Assert.Single(PhoneApp.SavedFiles());
+            Assert.DoesNotContain("(deactivated)", PhoneApp.Do("activate"));
+
+            AppSettings.SaveSetting(AppSettings.Settings.RecorderLastFileName, "saved/x");
+            System.Windows.Deployment.Current.Dispatcher.Invoke(() => Microsoft.Phone.Shell.PhoneApplicationService.Current.RaiseClosing());
+            Assert.Equal(string.Empty, AppSettings.GetSetting(AppSettings.Settings.RecorderLastFileName, "x"));
+        }
     }
 }
