@@ -76,7 +76,7 @@ namespace SecurityToolkit
 
         private void buttonSupport_Click(object sender, RoutedEventArgs e)
         {
-            Utils.ClickFeedback();
+            if (e!=null) Utils.ClickFeedback();
 
             EmailComposeTask emailComposeTask = new EmailComposeTask();
             // The support address is built from the app name without spaces and in lowercase, the

@@ -189,7 +189,8 @@ namespace Phone
                 : o is TextBlock ? ((TextBlock)o).Text
                 : o is ApplicationBarMenuItem ? ((ApplicationBarMenuItem)o).Text : null;
             var bar = page != null && page.ApplicationBar != null ? page.ApplicationBar.Buttons.Concat(page.ApplicationBar.MenuItems) : new object[0];
-            return elements.Concat(bar).FirstOrDefault(o => key.Equals(text(o), StringComparison.OrdinalIgnoreCase));
+            var named = bar.FirstOrDefault(o => o == page.FindName(key)); // an app-bar button by its x:Name
+            return named ?? elements.Concat(bar).FirstOrDefault(o => key.Equals(text(o), StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>The visible elements of a tree, depth first.</summary>
