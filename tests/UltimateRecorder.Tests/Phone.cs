@@ -15,6 +15,13 @@ namespace UltimateRecorder.Tests
         private static readonly object _lock = new object();
         private static bool _launched;
 
+        /// <summary>The tests' isolated store lies beside their build, apart from the app's own store and other checkouts.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void UseOwnStore()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(AppContext.BaseDirectory, "store"));
+        }
+
         /// <summary>Empties saved/ and the settings, then launches the app (once) and returns to its first page.</summary>
         public static string Start(string micWav = null, string cameraFolder = null)
         {
