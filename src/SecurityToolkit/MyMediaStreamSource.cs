@@ -407,7 +407,7 @@ namespace SecurityToolkit
                 // up with live capture.
                 if (videoBufferList.Count > 50)
                 {
-                    RaiseDebugInfo(this, " audioBufferList.Count > 20 => clean...", DebugInfoType.Info);
+                    RaiseDebugInfo(this, " videoBufferList.Count > 50 => clean...", DebugInfoType.Info);
 
                     while (!_isDisposed)
                     {

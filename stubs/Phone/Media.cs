@@ -182,15 +182,16 @@ namespace System.Windows.Controls
         internal void SampleArrived(MediaStreamSource mss, MediaStreamSample sample)
         {
             lock (ReceivedSamples) ReceivedSamples.Add(sample);
-            // The next sample of this stream is asked for when the clock reaches this one's time.
-            var type = sample.MediaStreamDescription.Type;
-            var due = TimeSpan.FromTicks(sample.Timestamp) - Position;
-            ThreadPool.QueueUserWorkItem(_ =>
-            {
-                if (due > TimeSpan.Zero) Thread.Sleep(due);
-                while (_mss == mss && _state == MediaElementState.Paused) Thread.Sleep(20);
-                if (_mss == mss && _state == MediaElementState.Playing) mss.GetSampleAsync(type);
-            });
+            PullWhenDue(mss, sample.MediaStreamDescription.Type, TimeSpan.FromTicks(sample.Timestamp));
+        }
+
+        /// <summary>The next sample of a stream is asked for when the clock reaches the last one's time (not while paused).</summary>
+        private async void PullWhenDue(MediaStreamSource mss, MediaStreamType type, TimeSpan time)
+        {
+            var tick = TimeSpan.FromMilliseconds(20);
+            for (var left = time - Position; _mss == mss && (_state == MediaElementState.Paused || left > TimeSpan.Zero); left = time - Position)
+                await System.Threading.Tasks.Task.Delay(left > tick ? left : tick);
+            if (_mss == mss && _state == MediaElementState.Playing) mss.GetSampleAsync(type);
         }
 
         private void Opened(TimeSpan duration)
