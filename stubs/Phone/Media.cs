@@ -191,7 +191,8 @@ namespace System.Windows.Controls
             var tick = TimeSpan.FromMilliseconds(20);
             for (var left = time - Position; _mss == mss && (_state == MediaElementState.Paused || left > TimeSpan.Zero); left = time - Position)
                 await System.Threading.Tasks.Task.Delay(left > tick ? left : tick);
-            if (_mss == mss && _state == MediaElementState.Playing) mss.GetSampleAsync(type);
+            try { if (_mss == mss && _state == MediaElementState.Playing) mss.GetSampleAsync(type); }
+            catch (Exception e) { Dispatcher.BeginInvoke(() => { if (_mss == mss) Fail(e); }); }
         }
 
         private void Opened(TimeSpan duration)
