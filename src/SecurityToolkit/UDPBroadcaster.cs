@@ -489,7 +489,8 @@ namespace SecurityToolkit
                         }
                         this.RaiseError(this, "Error from " + e.Source.ToString(), errorMessage, SeverityType.Error);
                         #endregion
-                        break;
+                        // Handed on too, so that the file transfer waiting for an answer is reset.
+                        goto default;
                     default:
 
                         // peer1 is looked up but not used.

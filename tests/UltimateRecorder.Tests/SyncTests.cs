@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.IO.IsolatedStorage;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using SecurityToolkit;
+using SecurityToolkit.UDP;
+using Xunit;
+
+namespace UltimateRecorder.Tests
+{
+    public class SyncTests
+    {
+        private static readonly IPAddress Group = IPAddress.Parse("224.0.1.11");
+
+        private static T Next<T>(BlockingCollection<T> q, int seconds = 5, Func<T, bool> match = null)
+        {
+            T item;
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (q.TryTake(out item, Math.Max(0, (int)(until - DateTime.Now).TotalMilliseconds)))
+                if (match == null || match(item)) return item;
+            throw new TimeoutException("nothing in " + seconds + " s");
+        }
+
+        /// <summary>A plain socket on 127.0.0.1 that multicasts on the loopback interface only.</summary>
+        private static Socket RawPeer()
+        {
+            var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            s.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastInterface, IPAddress.Loopback.GetAddressBytes());
+            s.ReceiveTimeout = 5000;
+            return s;
+        }
+
+        private static byte[] Receive(Socket s, out IPEndPoint from)
+        {
+            var buffer = new byte[65536];
+            EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
+            int n = s.ReceiveFrom(buffer, ref ep);
+            from = (IPEndPoint)ep;
+            return buffer.Take(n).ToArray();
+        }
+
+        private class Pc
+        {
+            public readonly UDPFileBroadcaster B;
+            public readonly BlockingCollection<string> Events = new BlockingCollection<string>();
+            public IPEndPoint Phone;
+            public System.Collections.Generic.List<Track> Dir;
+
+            public Pc(int port = 54330)
+            {
+                B = new UDPFileBroadcaster(16384, "224.0.1.11", port);
+                B.Started += (s, e) => Events.Add("started " + e.Value);
+                B.NewPeer += (s, e) => { if (e.Value.MachineName.Contains("WP7")) Phone = e.Value.IpEndPoint; };
+                B.DirResponse += (s, e) => { Dir = e.Value; Events.Add("dir"); };
+                B.DownloadStart += (s, e) => Events.Add("start " + e.Value.FileName + " " + e.Value.FileSize);
+                B.Progress += (s, e) => Events.Add("progress " + e.Value);
+                B.OnErrorMessage += (s, e) => Events.Add("error " + e.Message);
+                B.Start();
+                Next(Events, 5, x => x == "started True");
+            }
+        }
+
+        [Fact]
+        public void SyncPageServesSavedRecordingsToAPcPeerUntilItIsLeft()
+        {
+            PhoneApp.Start();
+            var rnd = new Random(7);
+            var files = new[] { 3, 4 }.Select(sec => Guid.NewGuid() + "20260101120000_" + sec + ".wav").ToArray();
+            var data = files.ToDictionary(name => name, name => new byte[name.EndsWith("_3.wav") ? 40000 : 17000]);
+            using (var store = IsolatedStorageFile.GetUserStoreForApplication())
+            {
+                store.CreateDirectory("saved");
+                foreach (var name in files)
+                {
+                    rnd.NextBytes(data[name]);
+                    using (var f = store.CreateFile("saved/" + name)) f.Write(data[name], 0, data[name].Length);
+                }
+            }
+            PhoneApp.Do("tap recordings");
+            Assert.Contains("Sharing 2 files", PhoneApp.Do("tap sync"));
+
+            var pc = new Pc();
+            try
+            {
+                Next(pc.Events, 10, x => x == "dir");
+                Assert.Equal(files.OrderBy(x => x), pc.Dir.Select(t => t.FileName).OrderBy(x => x));
+                foreach (var name in files)
+                {
+                    var track = pc.Dir.Single(t => t.FileName == name);
+                    Assert.Equal(name.EndsWith("_3.wav") ? 3 : 4, track.Duration_sec);
+                    var ms = new MemoryStream();
+                    pc.B.SendFileDownloadRequest(pc.Phone, track, ms);
+                    Assert.Equal("start " + name + " " + data[name].Length, Next(pc.Events, 5, x => !x.StartsWith("dir")));
+                    var progress = Enumerable.Range(0, 5).Select(i => Next(pc.Events)).TakeWhile(x => x != "progress 0").ToList();
+                    Assert.Equal("progress 100", progress.Last());
+                    Assert.True(progress.Count > 1, string.Join(", ", progress));
+                    Assert.Equal(data[name], ms.ToArray());
+                }
+                var screen = PhoneApp.Do("screen");
+                Assert.Contains("Peers: SL4-CLIENT", screen);
+                Assert.Contains("Sent " + new Track(files[1], DateTimeOffset.Now, 0, 4).FileNameWDuration, screen);
+
+                // An unknown file: the phone shows the error, the PC gets it and its transfer is reset.
+                pc.B.SendFileDownloadRequest(pc.Phone, new Track("nope.wav", DateTimeOffset.Now, 0), new MemoryStream());
+                Assert.Contains("Invalid file", Next(pc.Events, 5, x => x.StartsWith("error") && x.Contains("Error from phone")));
+                Assert.False(pc.B.IsTransferringFile);
+                Assert.Contains("Invalid file (red)", PhoneApp.Do("screen"));
+
+                // The page left, the phone is gone: ten resends 3 s apart, then TIMEOUT and the PC leaves.
+                Assert.StartsWith("== RecordingsPage", PhoneApp.Do("back"));
+                pc.B.SendDirRequest(pc.Phone);
+                Assert.Equal("error TIMEOUT", Next(pc.Events, 40, x => x.StartsWith("error") || x == "dir"));
+                Assert.Equal("started False", Next(pc.Events));
+                Assert.False(pc.B.IsStarted);
+            }
+            finally { pc.B.Stop(); }
+        }
+
+        [Fact]
+        public void PcTransferAsksForAChunkOutOfTurnAgainAndAbortResetsIt()
+        {
+            var pc = new Pc(54341);
+            using (var phone = RawPeer())
+            {
+                try
+                {
+                    IPEndPoint pcEnd;
+                    pc.B.SendFileDownloadRequest((IPEndPoint)phone.LocalEndPoint, new Track("a_1.wav", DateTimeOffset.Now, 0), new MemoryStream());
+                    Assert.Equal(new UDPacket(eCommands.eFileDownloadRequest, "a_1.wav").ByteArray, Receive(phone, out pcEnd));
+                    phone.SendTo(new UDPacket(eCommands.eFileDownloadResponse, 20000, "a_1.wav").ByteArray, pcEnd);
+                    Assert.Equal("start a_1.wav 20000", Next(pc.Events));
+                    var ask1 = new UDPacket(eCommands.eFileChunkRequest, 1).ByteArray;
+                    Assert.Equal(ask1, Receive(phone, out pcEnd));
+
+                    phone.SendTo(new UDPacket(eCommands.eFileChunkResponse, 3, new byte[100]).ByteArray, pcEnd);
+                    Assert.Equal(ask1, Receive(phone, out pcEnd));
+                    phone.SendTo(new UDPacket(eCommands.eFileChunkResponse, 1, new byte[16000]).ByteArray, pcEnd);
+                    Assert.Equal("progress 80", Next(pc.Events));
+                    Assert.Equal(new UDPacket(eCommands.eFileChunkRequest, 2).ByteArray, Receive(phone, out pcEnd));
+
+                    phone.SendTo(new UDPacket(eCommands.eAbort).ByteArray, pcEnd);
+                    Assert.Equal("progress 0", Next(pc.Events));
+                    Assert.False(pc.B.IsTransferringFile);
+                }
+                finally { pc.B.Stop(); }
+            }
+        }
+
+        [Fact]
+        public void UDPacketLayouts()
+        {
+            Func<int, byte[]> i4 = BitConverter.GetBytes;
+            Func<byte[][], byte[]> cat = parts => parts.SelectMany(x => x).ToArray();
+            var e = Encoding.UTF8.GetBytes("é");
+            Assert.Equal(i4(998), new UDPacket(eCommands.eAbort).ByteArray);
+            Assert.Equal(cat(new[] { i4(112), i4(7) }), new UDPacket(eCommands.eFileChunkRequest, 7).ByteArray);
+            Assert.Equal(cat(new[] { i4(1), i4(2), e }), new UDPacket(eCommands.eWhoAmI, "é").ByteArray);
+            Assert.Equal(cat(new[] { i4(111), i4(5), i4(2), e }), new UDPacket(eCommands.eFileDownloadResponse, 5, "é").ByteArray);
+            Assert.Equal(cat(new[] { i4(997), new byte[] { 9, 8 } }), new UDPacket(eCommands.eCustomData, new byte[] { 9, 8 }).ByteArray);
+            var chunk = new UDPacket(eCommands.eFileChunkResponse, 4, new byte[] { 9, 8 });
+            Assert.Equal(cat(new[] { i4(113), i4(4), i4(2), new byte[] { 9, 8 } }), chunk.ByteArray);
+            Assert.Equal(cat(new[] { i4(4), i4(2), new byte[] { 9, 8 } }), chunk.Body);
+
+            chunk.Source = new IPEndPoint(IPAddress.Loopback, 1);
+            var clone = chunk.Clone();
+            Assert.Equal(chunk.ByteArray, clone.ByteArray);
+            Assert.Equal(eCommands.eFileChunkResponse, clone.CommandId);
+            Assert.Null(clone.Source);
+
+            Assert.Equal("eWhoAmI[é]", new UDPacket(eCommands.eWhoAmI, "é").ToString());
+            Assert.Equal("eError[Invalid file]", new UDPacket(eCommands.eError, "Invalid file").ToString());
+            Assert.Equal("eFileChunkRequest[7]", new UDPacket(eCommands.eFileChunkRequest, 7).ToString());
+            Assert.Equal("eAbort[]", new UDPacket(eCommands.eAbort).ToString());
+        }
+
+        [Fact]
+        public void WhoAmIAddsAPeerOnceByNameAndAnswersOnlyANewOne_KeepAliveWithANonzeroByteIsRejected()
+        {
+            var b = new UDPBroadcaster(1024, "224.0.1.11", 54342);
+            var events = new BlockingCollection<string>();
+            b.OnJoined += (s, e) => events.Add("joined " + e.Value);
+            b.NewPeer += (s, e) => events.Add("peer " + e.Value.MachineName + " " + e.Value.IpEndPoint.Port);
+            b.OnErrorMessage += (s, e) => events.Add("error " + e.Message);
+            b.Join("PC-A");
+            Next(events, 5, x => x == "joined True");
+            using (var x1 = RawPeer())
+            using (var x2 = RawPeer())
+            {
+                try
+                {
+                    var group = new IPEndPoint(Group, 54342);
+                    var whoAmIX = new UDPacket(eCommands.eWhoAmI, "X").ByteArray;
+                    IPEndPoint from;
+                    x1.SendTo(whoAmIX, group);
+                    Assert.Equal("peer X " + ((IPEndPoint)x1.LocalEndPoint).Port, Next(events));
+                    Assert.Equal(new UDPacket(eCommands.eWhoAmI, "PC-A").ByteArray, Receive(x1, out from));
+
+                    x1.ReceiveTimeout = x2.ReceiveTimeout = 700;
+                    x1.SendTo(whoAmIX, group);
+                    x2.SendTo(whoAmIX, group);
+                    Assert.Throws<SocketException>(() => Receive(x1, out from));
+                    Assert.Throws<SocketException>(() => Receive(x2, out from));
+                    Assert.Equal(((IPEndPoint)x1.LocalEndPoint).Port, Assert.Single(b.Peers).IpEndPoint.Port);
+
+                    x1.SendTo(new byte[8], group);
+                    x1.SendTo(new byte[] { 0, 0, 0, 0, 0, 1 }, group);
+                    Assert.Contains("Unexpected value in keepalive datagram", Next(events));
+                    Assert.Empty(events);
+                }
+                finally { b.Leave(); }
+            }
+        }
+    }
+}
