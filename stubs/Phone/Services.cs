@@ -48,10 +48,10 @@ namespace Microsoft.Phone.Marketplace
 
 namespace Microsoft.Phone.Info
 {
-    /// <summary>Figures of this process.</summary>
+    /// <summary>Figures of this process: its live managed memory and its peak working set.</summary>
     public static class DeviceStatus
     {
-        public static long ApplicationCurrentMemoryUsage { get { return GC.GetTotalMemory(false); } }
+        public static long ApplicationCurrentMemoryUsage { get { return GC.GetTotalMemory(true); } }
         public static long ApplicationPeakMemoryUsage { get { return Process.GetCurrentProcess().PeakWorkingSet64; } }
         public static string DeviceManufacturer { get { return "Stand-in"; } }
         public static string DeviceName { get { return Environment.MachineName; } }
