@@ -193,7 +193,7 @@ namespace SecurityToolkit
             }
             else
             {
-                NavigationService.Navigate(new Uri("/pages/MediaViewerPage.xaml", UriKind.Relative));
+                NavigationService.Navigate(new Uri("/pages/AudioViewerPage.xaml", UriKind.Relative));
             }
         }
 
@@ -204,7 +204,7 @@ namespace SecurityToolkit
             Track data = (sender as Image).DataContext as Track;
             App.curTrack = data;
             // The "snapshot" query key tells the viewer to show the snapshot image.
-            NavigationService.Navigate(new Uri("/pages/MediaViewerPage.xaml?snapshot", UriKind.Relative));
+            NavigationService.Navigate(new Uri("/pages/AudioViewerPage.xaml?snapshot", UriKind.Relative));
         }
 
         private void mnuSettings_Click(object sender, EventArgs e)

@@ -356,7 +356,7 @@ namespace UltimateRecorder
                 var vNotes = serialized.Split(new char[] { '\r' });
                 foreach (var n in vNotes)
                 {
-                    var notePart = n.Split(new char[] { '#' });
+                    var notePart = n.Split(new char[] { '#' }, 2);
                     if( notePart.Length > 1 )
                         oNotes.Add(new Note(int.Parse(notePart[0]), notePart[1]));
                 }

@@ -304,7 +304,7 @@ namespace SecurityToolkit.pages
                     break;
                 case MediaElementState.Playing: //Play
                     _buttonPlay.IconUri = new Uri("/resx/ico/btn_pause.png", UriKind.Relative);
-                    _buttonPlay.Text = "Play";
+                    _buttonPlay.Text = "Pause";
                     // Once playing, the real NaturalDuration replaces the Duration_sec value that
                     // was set as the slider maximum when the track was loaded.
                     sliderSeek.Maximum = mediaPlayer.NaturalDuration.TimeSpan.TotalSeconds;
@@ -357,6 +357,7 @@ namespace SecurityToolkit.pages
                     mediaPlayer.Visibility = System.Windows.Visibility.Collapsed;
                     WriteableBitmap wb = new WriteableBitmap(640, 480);
                     wb = WriteableBitmapEx.FromIsolatedStorage(wb, path);
+                    imageSnapshot.Source = wb;
                     var text = App.curTrack.CreationDate.ToString();
                    textBlockTimeline.Text = "Motion capture: " + text.Substring(0, text.Length);
                 }
