@@ -370,9 +370,9 @@ namespace SecurityToolkit
                 _recTimer.Stop();
                 _recTimer = null;
                 StopRecord(false);
-                // Detection restarts after the clip, so a new activity can trigger the next
-                // recording once DelayBetweenRec_sec has passed.
-                StartActivityDetection();
+                // Detection restarts after the clip, still recording on activity, so a new
+                // activity can trigger the next recording once DelayBetweenRec_sec has passed.
+                StartActivityDetection(true);
             }
 
         }
@@ -779,9 +779,9 @@ namespace SecurityToolkit
                     }
 
 
-                    // Files are walked oldest first; the newest are counted and kept until a limit
-                    // is passed, then every older file is deleted.
-                    foreach (Track file in from t in tracklist orderby t.CreationDate select t)
+                    // Files are walked newest first; they are counted and kept until a limit is
+                    // passed, then every older file is deleted.
+                    foreach (Track file in from t in tracklist orderby t._date descending select t)
                     {
                         // A file is deleted once the files already kept exceed the count, or their
                         // total exceeds MaxStorageMB in whole megabytes.

@@ -171,15 +171,32 @@ namespace System.Windows.Media
 
         internal void Attach(object sink)
         {
-            lock (_sinks) _sinks.Add(sink);
-            if (State == CaptureState.Started) StartSink(sink);
+            lock (sink)
+            {
+                lock (_sinks) _sinks.Add(sink);
+                if (State == CaptureState.Started) StartSink(sink);
+            }
         }
 
+        /// <summary>Waits for a sample being handed to the sink: once detached it gets no more, as on the phone.</summary>
         internal void Detach(object sink)
         {
             bool had;
-            lock (_sinks) had = _sinks.Remove(sink);
-            if (had && State == CaptureState.Started) StopSink(sink);
+            lock (sink)
+            {
+                lock (_sinks) had = _sinks.Remove(sink);
+                if (had && State == CaptureState.Started) StopSink(sink);
+            }
+        }
+
+        private void Deliver(object sink, Action hand)
+        {
+            lock (sink)
+            {
+                bool attached;
+                lock (_sinks) attached = _sinks.Contains(sink);
+                if (attached) hand();
+            }
         }
 
         public void Start()
@@ -224,6 +241,9 @@ namespace System.Windows.Media
             else if (s is AudioSink) ((AudioSink)s).Stopped();
         }
 
+        /// <summary>How long the camera has shown its scene: a restart goes on from there, as the mic's WAV does.</summary>
+        private long _shown;
+
         private void FeedVideo()
         {
             var f = _videoFormat;
@@ -232,14 +252,15 @@ namespace System.Windows.Media
             var clock = Stopwatch.StartNew();
             for (long n = 0; _running; n++)
             {
-                long t = n * interval;
+                long t = _shown;
+                _shown += interval;
                 var frame = (byte[])frames[(int)Math.Min(frames.Length - 1, t / 10000000)].Clone();
                 foreach (var s in Sinks)
                 {
-                    if (s is VideoSink) ((VideoSink)s).Sample(t, interval, frame);
-                    else if (s is FileSink) ((FileSink)s).Sample(f, frame);
+                    if (s is VideoSink) Deliver(s, () => ((VideoSink)s).Sample(t, interval, frame));
+                    else if (s is FileSink) Deliver(s, () => ((FileSink)s).Sample(f, frame));
                 }
-                Pace(clock, t + interval);
+                Pace(clock, (n + 1) * interval);
             }
         }
 
@@ -255,7 +276,7 @@ namespace System.Windows.Media
                 Pace(clock, (n + 1) * duration);
                 if (!_running) break;
                 var buffer = mic.Read(bytes);
-                foreach (var s in Sinks.OfType<AudioSink>()) s.Samples(n * duration, duration, buffer);
+                foreach (var s in Sinks.OfType<AudioSink>()) Deliver(s, () => s.Samples(n * duration, duration, buffer));
             }
         }
 
