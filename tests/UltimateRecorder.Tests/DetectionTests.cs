@@ -21,17 +21,18 @@ namespace UltimateRecorder.Tests
     {
         const int Red = unchecked((int)0xFFFF0000);
 
-        /// <summary>Camera pictures, one a second: a still scene, with a dark 200x200 square at (100,100) where objectAt[i].</summary>
-        static string Scene(params bool[] objectAt)
+        /// <summary>Camera pictures, one a second: a still scene, with a dark 200x200 square at (100,100) where at[i]
+        /// is 1, at (380,100) where it is 2.</summary>
+        static string Scene(params int[] at)
         {
             var dir = Path.Combine(Path.GetTempPath(), "ur-scene-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            for (int i = 0; i < objectAt.Length; i++)
+            for (int i = 0; i < at.Length; i++)
                 using (var img = new Image<Rgba32>(640, 480))
                 {
                     for (int y = 0; y < 480; y++)
                         for (int x = 0; x < 640; x++)
-                            img[x, y] = objectAt[i] && x >= 100 && x < 300 && y >= 100 && y < 300 ? new Rgba32(20, 20, 20) : new Rgba32((byte)(x / 4), 180, (byte)(y / 3));
+                            img[x, y] = at[i] > 0 && x >= at[i] * 280 - 180 && x < at[i] * 280 + 20 && y >= 100 && y < 300 ? new Rgba32(20, 20, 20) : new Rgba32((byte)(x / 4), 180, (byte)(y / 3));
                     img.SaveAsPng(Path.Combine(dir, i.ToString("00") + ".png"));
                 }
             return dir;
@@ -66,7 +67,7 @@ namespace UltimateRecorder.Tests
         {
             // At second 1 the square shows and a tone sounds: within the 2 s delay, so ignored. Then a tone
             // from 2.3 to 2.8 s and the square leaving at 3 s.
-            var cam = NewCam(PhoneApp.MakeWav(1, 0, 0.5, 8000, 0.8, 0, 0.5, 8000, 2, 0), Scene(false, true, true, false), 2);
+            var cam = NewCam(PhoneApp.MakeWav(1, 0, 0.5, 8000, 0.8, 0, 0.5, 8000, 2, 0), Scene(0, 1, 1, 0), 2);
             var edges = new List<bool>();
             var early = false;
             var start = DateTime.Now;
@@ -84,9 +85,9 @@ namespace UltimateRecorder.Tests
         [Fact]
         public void ActivityRecordsAClipWithItsSnapshotThenTheNextOne()
         {
-            // The square comes at second 2 (clip 1, ended by MaxRecordTime_sec) and leaves at second 7 (clip 2,
+            // The square comes at second 2 (clip 1, ended by MaxRecordTime_sec) and moves at second 7 (clip 2,
             // ended by MinRecordTime_sec plus 5 s of quiet).
-            var cam = NewCam(null, Scene(false, false, true, true, true, true, true, false), 1, 1, 1);
+            var cam = NewCam(null, Scene(0, 0, 1, 1, 1, 1, 1, 2), 1, 1, 1);
             int clips = 0;
             cam.Recording += (s, e) => { if (!e.Value) clips++; };
             UI(() => { cam.ActivityDetectionType = SecurityCam.CamDetectType.Video; cam.RecordType = SecurityCam.CamDetectType.Video; cam.StartActivityDetection(true); });
@@ -112,7 +113,7 @@ namespace UltimateRecorder.Tests
                 {
                     Assert.Equal(640, jpg.Width);
                     Assert.Equal(480, jpg.Height);
-                    Assert.True(jpg[200, 200].G < 100);
+                    Assert.True(jpg[200 + 280 * i, 200].G < 100);
                     Assert.True(jpg[500, 400].G > 150);
                 }
             }
@@ -121,7 +122,7 @@ namespace UltimateRecorder.Tests
         [Fact]
         public void ManualClipAndAudioRecordingsAndPause()
         {
-            var cam = NewCam(PhoneApp.MakeWav(10, 8000), Scene(false, true), 10);
+            var cam = NewCam(PhoneApp.MakeWav(10, 8000), Scene(0, 1), 10);
             UI(() => Assert.True(cam.StartRecord(null, null, "saved/")));
             Thread.Sleep(1500);
             UI(() => Assert.Throws<Exception>(() => cam.PauseRecord()));
@@ -148,7 +149,7 @@ namespace UltimateRecorder.Tests
         [Fact]
         public void MotionPicturesShowTheMovingPixelsRedAndGoThroughJpeg()
         {
-            var cam = NewCam(null, Scene(false, true), 0);
+            var cam = NewCam(null, Scene(0, 1), 0);
             WriteableBitmap captured = null, moving = null;
             // Taken as the edge is raised, before the next frame replaces the moving pixels.
             cam.ActivityDetected += (s, e) => { if (e.Value && captured == null) { captured = cam.GetLastMotionCapturedBmp(); moving = cam.GetLastMotionPixelBmp(); } };
