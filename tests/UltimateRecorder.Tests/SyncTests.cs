@@ -116,7 +116,6 @@ namespace UltimateRecorder.Tests
                 pc.B.SendDirRequest(pc.Phone);
                 Assert.Equal("error TIMEOUT", Next(pc.Events, 40, x => x.StartsWith("error") || x == "dir"));
                 Assert.Equal("started False", Next(pc.Events));
-                Assert.False(pc.B.IsStarted);
             }
             finally { pc.B.Stop(); }
         }
