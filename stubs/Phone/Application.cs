@@ -117,8 +117,7 @@ namespace System.Windows.Resources
 {
     public class StreamResourceInfo
     {
-        public StreamResourceInfo(Stream stream, string contentType) { Stream = stream; ContentType = contentType; }
+        public StreamResourceInfo(Stream stream, string contentType) { Stream = stream; }
         public Stream Stream { get; private set; }
-        public string ContentType { get; private set; }
     }
 }

@@ -29,7 +29,6 @@ namespace System.Windows.Media
         public int PixelWidth { get; private set; }
         public int PixelHeight { get; private set; }
         public float FramesPerSecond { get; private set; }
-        public int Stride { get { return PixelWidth * (PixelFormat == PixelFormatType.Format8bppGrayscale ? 1 : 4); } }
     }
 
     public class AudioFormat
@@ -44,18 +43,12 @@ namespace System.Windows.Media
         public int Channels { get; private set; }
     }
 
-    public abstract class CaptureDevice : DependencyObject
-    {
-        public string FriendlyName { get; internal set; }
-        public bool IsDefaultDevice { get { return true; } }
-    }
-
-    public class VideoCaptureDevice : CaptureDevice
+    public class VideoCaptureDevice : DependencyObject
     {
         public VideoFormat DesiredFormat { get; set; }
     }
 
-    public class AudioCaptureDevice : CaptureDevice
+    public class AudioCaptureDevice : DependencyObject
     {
         private int _frameSize = 100;
         public AudioFormat DesiredFormat { get; set; }
@@ -73,12 +66,13 @@ namespace System.Windows.Media
         public static bool RequestDeviceAccess() { return true; }
         public static VideoCaptureDevice GetDefaultVideoCaptureDevice()
         {
-            return new VideoCaptureDevice { FriendlyName = "Camera", DesiredFormat = new VideoFormat(PixelFormatType.Format32bppArgb, 640, 480, 30) };
+            return new VideoCaptureDevice { DesiredFormat = new VideoFormat(PixelFormatType.Format32bppArgb, 640, 480, 30) };
         }
-        public static AudioCaptureDevice GetDefaultAudioCaptureDevice() { return new AudioCaptureDevice { FriendlyName = "Microphone" }; }
+        public static AudioCaptureDevice GetDefaultAudioCaptureDevice() { return new AudioCaptureDevice(); }
     }
 
-    public abstract class VideoSink
+    /// <summary>What a sink shares: the capture source it is attached to.</summary>
+    public abstract class CaptureSink
     {
         private CaptureSource _source;
         public CaptureSource CaptureSource
@@ -86,6 +80,10 @@ namespace System.Windows.Media
             get { return _source; }
             set { if (_source != null) _source.Detach(this); _source = value; if (value != null) value.Attach(this); }
         }
+    }
+
+    public abstract class VideoSink : CaptureSink
+    {
         protected abstract void OnCaptureStarted();
         protected abstract void OnCaptureStopped();
         protected abstract void OnFormatChange(VideoFormat videoFormat);
@@ -95,14 +93,8 @@ namespace System.Windows.Media
         internal void Sample(long t, long d, byte[] data) { OnSample(t, d, data); }
     }
 
-    public abstract class AudioSink
+    public abstract class AudioSink : CaptureSink
     {
-        private CaptureSource _source;
-        public CaptureSource CaptureSource
-        {
-            get { return _source; }
-            set { if (_source != null) _source.Detach(this); _source = value; if (value != null) value.Attach(this); }
-        }
         protected abstract void OnCaptureStarted();
         protected abstract void OnCaptureStopped();
         protected abstract void OnFormatChange(AudioFormat audioFormat);
@@ -112,17 +104,11 @@ namespace System.Windows.Media
         internal void Samples(long t, long d, byte[] data) { OnSamples(t, d, data); }
     }
 
-    public sealed class FileSink
+    public sealed class FileSink : CaptureSink
     {
-        private CaptureSource _source;
         private Stream _file;
         private int _frames;
         public string IsolatedStorageFileName { get; set; }
-        public CaptureSource CaptureSource
-        {
-            get { return _source; }
-            set { if (_source != null) _source.Detach(this); _source = value; if (value != null) value.Attach(this); }
-        }
 
         /// <summary>Header: "FSNK", width, height, frames per second (x1000), frame count; then per frame a length and a JPEG.</summary>
         internal void Started(VideoFormat f)

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 namespace System.Windows
 {
     public enum Visibility { Visible, Collapsed }
-    public enum TextWrapping { NoWrap, Wrap }
 
     public class DependencyProperty
     {
@@ -31,23 +30,11 @@ namespace System.Windows
     }
 
     public delegate void RoutedEventHandler(object sender, RoutedEventArgs e);
-    public class RoutedEventArgs : EventArgs
-    {
-        public object OriginalSource { get; internal set; }
-    }
-
-    public class ExceptionRoutedEventArgs : RoutedEventArgs
-    {
-        public Exception ErrorException { get; internal set; }
-    }
+    public class RoutedEventArgs : EventArgs { }
+    public class ExceptionRoutedEventArgs : RoutedEventArgs { }
 
     public delegate void RoutedPropertyChangedEventHandler<T>(object sender, RoutedPropertyChangedEventArgs<T> e);
-    public class RoutedPropertyChangedEventArgs<T> : RoutedEventArgs
-    {
-        public RoutedPropertyChangedEventArgs(T oldValue, T newValue) { OldValue = oldValue; NewValue = newValue; }
-        public T OldValue { get; private set; }
-        public T NewValue { get; private set; }
-    }
+    public class RoutedPropertyChangedEventArgs<T> : RoutedEventArgs { }
 
     public class UIElement : DependencyObject
     {
@@ -58,7 +45,7 @@ namespace System.Windows
         public event RoutedEventHandler LostFocus;
 
         internal void RaiseTap(GestureEventArgs e) { if (Tap != null) Tap(this, e); }
-        internal void RaiseLostFocus() { if (LostFocus != null) LostFocus(this, new RoutedEventArgs { OriginalSource = this }); }
+        internal void RaiseLostFocus() { if (LostFocus != null) LostFocus(this, new RoutedEventArgs()); }
     }
 
     public class FrameworkElement : UIElement
@@ -69,9 +56,6 @@ namespace System.Windows
         private INotifyPropertyChanged _watched;
 
         public string Name { get; set; }
-        public double Width { get; set; }
-        public double Height { get; set; }
-        public object Tag { get; set; }
         public FrameworkElement Parent { get; internal set; }
         public event RoutedEventHandler Loaded;
         public event RoutedEventHandler Unloaded;
@@ -95,8 +79,8 @@ namespace System.Windows
         /// <summary>Direct children, for walking the tree.</summary>
         internal virtual IEnumerable<object> LogicalChildren { get { yield break; } }
 
-        internal void RaiseLoaded() { if (Loaded != null) Loaded(this, new RoutedEventArgs { OriginalSource = this }); }
-        internal void RaiseUnloaded() { if (Unloaded != null) Unloaded(this, new RoutedEventArgs { OriginalSource = this }); }
+        internal void RaiseLoaded() { if (Loaded != null) Loaded(this, new RoutedEventArgs()); }
+        internal void RaiseUnloaded() { if (Unloaded != null) Unloaded(this, new RoutedEventArgs()); }
 
         /// <summary>Sets each {Binding Path} target from the data context and follows its changes.</summary>
         internal void ApplyBindings()
@@ -179,14 +163,13 @@ namespace System.Windows.Controls
     public class Button : ContentControl
     {
         public event RoutedEventHandler Click;
-        internal void RaiseClick() { if (Click != null) Click(this, new RoutedEventArgs { OriginalSource = this }); }
+        internal void RaiseClick() { if (Click != null) Click(this, new RoutedEventArgs()); }
     }
 
     public class TextBlock : FrameworkElement
     {
         public string Text { get; set; }
         public object Foreground { get; set; }
-        public TextWrapping TextWrapping { get; set; }
     }
 
     public class TextBox : Control
@@ -246,12 +229,7 @@ namespace System.Windows.Controls
     }
 
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
-    public class SelectionChangedEventArgs : RoutedEventArgs
-    {
-        public SelectionChangedEventArgs(IList removedItems, IList addedItems) { RemovedItems = removedItems; AddedItems = addedItems; }
-        public IList AddedItems { get; private set; }
-        public IList RemovedItems { get; private set; }
-    }
+    public class SelectionChangedEventArgs : RoutedEventArgs { }
 
     public class ListBox : ItemsControl
     {
@@ -264,10 +242,8 @@ namespace System.Windows.Controls
             set
             {
                 if (Equals(_selected, value)) return;
-                var old = _selected;
                 _selected = value;
-                if (SelectionChanged != null)
-                    SelectionChanged(this, new SelectionChangedEventArgs(old == null ? new object[0] : new[] { old }, value == null ? new object[0] : new[] { value }));
+                if (SelectionChanged != null) SelectionChanged(this, new SelectionChangedEventArgs());
             }
         }
 
@@ -299,9 +275,8 @@ namespace System.Windows.Controls
                 {
                     var v = Math.Max(Minimum, Math.Min(Maximum, value));
                     if (v == _value) return;
-                    var old = _value;
                     _value = v;
-                    if (ValueChanged != null) ValueChanged(this, new RoutedPropertyChangedEventArgs<double>(old, v));
+                    if (ValueChanged != null) ValueChanged(this, new RoutedPropertyChangedEventArgs<double>());
                 }
             }
         }

@@ -20,8 +20,6 @@ namespace System.Windows.Media
     public static class Colors
     {
         public static Color Red { get { return Color.FromArgb(255, 255, 0, 0); } }
-        public static Color Black { get { return Color.FromArgb(255, 0, 0, 0); } }
-        public static Color White { get { return Color.FromArgb(255, 255, 255, 255); } }
     }
 
     public abstract class ImageSource : DependencyObject { }

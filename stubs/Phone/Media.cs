@@ -18,12 +18,9 @@ namespace System.Windows
         public Duration(TimeSpan timeSpan) { _ts = timeSpan; }
         public bool HasTimeSpan { get { return _ts.HasValue; } }
         public TimeSpan TimeSpan { get { return _ts ?? TimeSpan.Zero; } }
-        public static Duration Automatic { get { return new Duration(); } }
         public static implicit operator Duration(TimeSpan timeSpan) { return new Duration(timeSpan); }
         public static bool operator >=(Duration a, Duration b) { return a.TimeSpan >= b.TimeSpan; }
         public static bool operator <=(Duration a, Duration b) { return a.TimeSpan <= b.TimeSpan; }
-        public static bool operator >(Duration a, Duration b) { return a.TimeSpan > b.TimeSpan; }
-        public static bool operator <(Duration a, Duration b) { return a.TimeSpan < b.TimeSpan; }
         public override string ToString() { return HasTimeSpan ? TimeSpan.ToString() : "Automatic"; }
     }
 }
@@ -107,14 +104,11 @@ namespace System.Windows.Controls
         internal readonly List<MediaStreamSample> ReceivedSamples = new List<MediaStreamSample>();
 
         public event RoutedEventHandler CurrentStateChanged;
-        public event RoutedEventHandler MediaOpened;
-        public event RoutedEventHandler MediaEnded;
         public event EventHandler<ExceptionRoutedEventArgs> MediaFailed;
 
         public bool AutoPlay { get { return _autoPlay; } set { _autoPlay = value; } }
         public Duration NaturalDuration { get; private set; }
         public MediaElementState CurrentState { get { return _state; } }
-        public double Volume { get; set; }
 
         public Uri Source
         {
@@ -199,7 +193,6 @@ namespace System.Windows.Controls
         {
             NaturalDuration = duration;
             lock (_lock) { _basePosition = TimeSpan.Zero; _clock.Reset(); }
-            if (MediaOpened != null) MediaOpened(this, new RoutedEventArgs { OriginalSource = this });
             if (AutoPlay) Play(); else SetState(MediaElementState.Stopped);
         }
 
@@ -244,10 +237,10 @@ namespace System.Windows.Controls
         private void Fail(Exception e)
         {
             Close();
-            if (MediaFailed != null) MediaFailed(this, new ExceptionRoutedEventArgs { ErrorException = e, OriginalSource = this });
+            if (MediaFailed != null) MediaFailed(this, new ExceptionRoutedEventArgs());
         }
 
-        /// <summary>While a file plays, its end is met by a timer: MediaEnded, then Paused at the end.</summary>
+        /// <summary>While a file plays, its end is met by a timer: Paused at the end.</summary>
         private void ArmEnd()
         {
             if (_endTimer != null) { _endTimer.Dispose(); _endTimer = null; }
@@ -257,7 +250,6 @@ namespace System.Windows.Controls
             {
                 if (_state != MediaElementState.Playing || Position < NaturalDuration.TimeSpan) return;
                 lock (_lock) { _basePosition = NaturalDuration.TimeSpan; _clock.Reset(); }
-                if (MediaEnded != null) MediaEnded(this, new RoutedEventArgs { OriginalSource = this });
                 SetState(MediaElementState.Paused);
             }), null, left < TimeSpan.Zero ? TimeSpan.Zero : left, Timeout.InfiniteTimeSpan);
         }
@@ -266,7 +258,7 @@ namespace System.Windows.Controls
         {
             if (_state == s) return;
             _state = s;
-            Dispatcher.BeginInvoke(() => { if (CurrentStateChanged != null) CurrentStateChanged(this, new RoutedEventArgs { OriginalSource = this }); });
+            Dispatcher.BeginInvoke(() => { if (CurrentStateChanged != null) CurrentStateChanged(this, new RoutedEventArgs()); });
         }
 
         private static TimeSpan? ReadDuration(byte[] b)

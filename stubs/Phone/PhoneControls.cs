@@ -10,22 +10,11 @@ using System.Windows.Navigation;
 
 namespace System.Windows.Navigation
 {
-    public enum NavigationMode { New, Back }
-
-    public class NavigationEventArgs : EventArgs
-    {
-        public NavigationEventArgs(object content, Uri uri, NavigationMode mode) { Content = content; Uri = uri; NavigationMode = mode; }
-        public object Content { get; private set; }
-        public Uri Uri { get; private set; }
-        public NavigationMode NavigationMode { get; private set; }
-    }
+    public class NavigationEventArgs : EventArgs { }
     public delegate void NavigatedEventHandler(object sender, NavigationEventArgs e);
 
     public class NavigationFailedEventArgs : EventArgs
     {
-        public NavigationFailedEventArgs(Uri uri, Exception ex) { Uri = uri; Exception = ex; }
-        public Uri Uri { get; private set; }
-        public Exception Exception { get; private set; }
         public bool Handled { get; set; }
     }
     public delegate void NavigationFailedEventHandler(object sender, NavigationFailedEventArgs e);
@@ -108,7 +97,7 @@ namespace Microsoft.Phone.Controls
                 }
                 catch (Exception ex)
                 {
-                    var args = new NavigationFailedEventArgs(source, ex);
+                    var args = new NavigationFailedEventArgs();
                     if (NavigationFailed != null) NavigationFailed(this, args);
                     if (!args.Handled) throw;
                     global::Phone.PhoneHost.Report("Navigation failed: " + source + ": " + (ex.InnerException ?? ex).Message);
@@ -116,7 +105,7 @@ namespace Microsoft.Phone.Controls
                 }
                 var old = Content as PhoneApplicationPage;
                 if (old != null) _backStack.Add(new KeyValuePair<Uri, PhoneApplicationPage>(_current, old));
-                Show(page, source, NavigationMode.New, old);
+                Show(page, source, old);
             });
             return true;
         }
@@ -128,13 +117,13 @@ namespace Microsoft.Phone.Controls
                 if (_backStack.Count == 0) return;
                 var entry = _backStack[_backStack.Count - 1];
                 _backStack.RemoveAt(_backStack.Count - 1);
-                Show(entry.Value, entry.Key, NavigationMode.Back, Content as PhoneApplicationPage);
+                Show(entry.Value, entry.Key, Content as PhoneApplicationPage);
             });
         }
 
-        private void Show(PhoneApplicationPage page, Uri uri, NavigationMode mode, PhoneApplicationPage old)
+        private void Show(PhoneApplicationPage page, Uri uri, PhoneApplicationPage old)
         {
-            var args = new NavigationEventArgs(page, uri, mode);
+            var args = new NavigationEventArgs();
             if (old != null) old.NavigatedFrom(args);
             string q = uri.OriginalString.Contains("?") ? uri.OriginalString.Substring(uri.OriginalString.IndexOf('?') + 1) : string.Empty;
             page.NavigationContext = new NavigationContext(q.Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries)
@@ -164,16 +153,11 @@ namespace Microsoft.Phone.Controls
         internal void Toggle()
         {
             IsChecked = IsChecked != true;
-            if (Click != null) Click(this, new RoutedEventArgs { OriginalSource = this });
+            if (Click != null) Click(this, new RoutedEventArgs());
         }
     }
 
-    public class DateTimeValueChangedEventArgs : EventArgs
-    {
-        public DateTimeValueChangedEventArgs(DateTime? oldDateTime, DateTime? newDateTime) { OldDateTime = oldDateTime; NewDateTime = newDateTime; }
-        public DateTime? OldDateTime { get; private set; }
-        public DateTime? NewDateTime { get; private set; }
-    }
+    public class DateTimeValueChangedEventArgs : EventArgs { }
 
     public class TimePicker : Control
     {
@@ -184,9 +168,9 @@ namespace Microsoft.Phone.Controls
             get { return _value; }
             set
             {
-                var old = _value;
+                bool changed = _value != value;
                 _value = value;
-                if (old != value && ValueChanged != null) ValueChanged(this, new DateTimeValueChangedEventArgs(old, value));
+                if (changed && ValueChanged != null) ValueChanged(this, new DateTimeValueChangedEventArgs());
             }
         }
     }
@@ -202,7 +186,6 @@ namespace Microsoft.Phone.Shell
         public List<object> Buttons { get { return _buttons; } }
         public List<object> MenuItems { get { return _menuItems; } }
         public bool IsVisible { get { return _visible; } set { _visible = value; } }
-        public bool IsMenuEnabled { get; set; }
     }
 
     public class ApplicationBarMenuItem
@@ -221,7 +204,7 @@ namespace Microsoft.Phone.Shell
 
     public class LaunchingEventArgs : EventArgs { }
     public class ClosingEventArgs : EventArgs { }
-    public class ActivatedEventArgs : EventArgs { public bool IsApplicationInstancePreserved { get; internal set; } }
+    public class ActivatedEventArgs : EventArgs { }
     public class DeactivatedEventArgs : EventArgs { }
 
     public class PhoneApplicationService
@@ -236,7 +219,7 @@ namespace Microsoft.Phone.Shell
 
         internal void RaiseLaunching() { if (Launching != null) Launching(this, new LaunchingEventArgs()); }
         internal void RaiseClosing() { if (Closing != null) Closing(this, new ClosingEventArgs()); }
-        internal void RaiseActivated() { if (Activated != null) Activated(this, new ActivatedEventArgs { IsApplicationInstancePreserved = true }); }
+        internal void RaiseActivated() { if (Activated != null) Activated(this, new ActivatedEventArgs()); }
         internal void RaiseDeactivated() { if (Deactivated != null) Deactivated(this, new DeactivatedEventArgs()); }
     }
 

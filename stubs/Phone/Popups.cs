@@ -14,7 +14,6 @@ namespace Coding4Fun.Phone.Controls
     {
         public TPopUpResult PopUpResult { get; set; }
         public T Result { get; set; }
-        public Exception Error { get; set; }
     }
 
     public abstract class PopUp<T, TPopUpResult> : Control
@@ -22,17 +21,14 @@ namespace Coding4Fun.Phone.Controls
         /// <summary>Open popups, the last on top.</summary>
         internal static readonly List<Control> OpenPopups = new List<Control>();
         public event EventHandler<PopUpEventArgs<T, TPopUpResult>> Completed;
-        public bool IsOpen { get; private set; }
 
         public virtual void Show()
         {
-            IsOpen = true;
             lock (OpenPopups) OpenPopups.Add(this);
         }
 
         protected void Close(T result, TPopUpResult popUpResult)
         {
-            IsOpen = false;
             lock (OpenPopups) OpenPopups.Remove(this);
             if (Completed != null) Completed(this, new PopUpEventArgs<T, TPopUpResult> { Result = result, PopUpResult = popUpResult });
             RaiseUnloaded();
@@ -41,11 +37,9 @@ namespace Coding4Fun.Phone.Controls
 
     public abstract class ActionPopUp<T, TPopUpResult> : PopUp<T, TPopUpResult>
     {
-        private bool _okVisible = true;
         public string Title { get; set; }
         public string Message { get; set; }
         public bool IsCancelVisible { get; set; }
-        public bool IsOkVisible { get { return _okVisible; } set { _okVisible = value; } }
 
         /// <summary>The user's answer: Ok with the typed text, or Cancel.</summary>
         internal abstract void Answer(bool ok, string text);

@@ -9,7 +9,6 @@ namespace Microsoft.Phone.Tasks
     public class EmailComposeTask
     {
         public string To { get; set; }
-        public string Cc { get; set; }
         public string Subject { get; set; }
         public string Body { get; set; }
         public void Show() { global::Phone.PhoneHost.Report("EmailComposeTask: To=" + To + " Subject=" + Subject + " Body=" + Body); }
@@ -17,8 +16,7 @@ namespace Microsoft.Phone.Tasks
 
     public class MarketplaceDetailTask
     {
-        public string ContentIdentifier { get; set; }
-        public void Show() { global::Phone.PhoneHost.Report("MarketplaceDetailTask: " + (ContentIdentifier ?? "this app")); }
+        public void Show() { global::Phone.PhoneHost.Report("MarketplaceDetailTask: this app"); }
     }
 
     public class MarketplaceReviewTask
@@ -65,7 +63,6 @@ namespace Microsoft.Devices
         private static readonly VibrateController _default = new VibrateController();
         public static VibrateController Default { get { return _default; } }
         public void Start(TimeSpan duration) { global::Phone.PhoneHost.Report("Vibrate: " + (int)duration.TotalMilliseconds + " ms"); }
-        public void Stop() { }
     }
 }
 
