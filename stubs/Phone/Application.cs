@@ -96,11 +96,6 @@ namespace System.Windows
             }
         }
 
-        public static MessageBoxResult Show(string messageBoxText)
-        {
-            return Show(messageBoxText, string.Empty, MessageBoxButton.OK);
-        }
-
         internal static void Answer(bool ok)
         {
             lock (_lock)

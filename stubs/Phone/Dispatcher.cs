@@ -29,11 +29,6 @@ namespace System.Windows.Threading
             return new DispatcherOperation();
         }
 
-        public DispatcherOperation BeginInvoke(Delegate d, params object[] args)
-        {
-            return BeginInvoke(() => d.DynamicInvoke(args));
-        }
-
         /// <summary>Runs the action on the UI thread and waits for it (host and tests).</summary>
         internal void Invoke(Action a)
         {
@@ -54,11 +49,7 @@ namespace System.Windows.Threading
             foreach (var a in _queue.GetConsumingEnumerable())
             {
                 try { a(); }
-                catch (Exception e)
-                {
-                    while (e is Reflection.TargetInvocationException && e.InnerException != null) e = e.InnerException;
-                    Application.RaiseUnhandledException(e);
-                }
+                catch (Exception e) { Application.RaiseUnhandledException(e); }
                 finally { Interlocked.Decrement(ref _pending); }
             }
         }

@@ -20,7 +20,6 @@ namespace System.Windows
     public class DependencyObject
     {
         public Dispatcher Dispatcher { get { return Dispatcher.UI; } }
-        public bool CheckAccess() { return Dispatcher.CheckAccess(); }
 
         public void ClearValue(DependencyProperty dp)
         {
