@@ -25,7 +25,7 @@ namespace UltimateRecorder.Tests
         /// is 1, at (380,100) where it is 2.</summary>
         static string Scene(params int[] at)
         {
-            var dir = Path.Combine(Path.GetTempPath(), "ur-scene-" + Guid.NewGuid().ToString("N"));
+            var dir = Path.Combine(AppContext.BaseDirectory, "data", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             for (int i = 0; i < at.Length; i++)
                 using (var img = new Image<Rgba32>(640, 480))

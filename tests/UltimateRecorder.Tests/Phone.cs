@@ -15,11 +15,15 @@ namespace UltimateRecorder.Tests
         private static readonly object _lock = new object();
         private static bool _launched;
 
-        /// <summary>The tests' isolated store lies beside their build, apart from the app's own store and other checkouts.</summary>
+        private static readonly string _dataFolder = Path.Combine(AppContext.BaseDirectory, "data");
+
+        /// <summary>The tests' isolated store and data lie beside their build, apart from the app's own store and other checkouts.</summary>
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void UseOwnStore()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(AppContext.BaseDirectory, "store"));
+            if (Directory.Exists(_dataFolder)) Directory.Delete(_dataFolder, true);
+            Directory.CreateDirectory(_dataFolder);
         }
 
         /// <summary>Empties saved/ and the settings, then launches the app (once) and returns to its first page.</summary>
@@ -80,7 +84,7 @@ namespace UltimateRecorder.Tests
         /// <summary>A 16 kHz mono 16-bit WAV: a tone of the given amplitude for each (seconds, amplitude) part.</summary>
         public static string MakeWav(params double[] secondsAndAmplitude)
         {
-            var path = Path.Combine(Path.GetTempPath(), "ur-test-" + Guid.NewGuid().ToString("N") + ".wav");
+            var path = Path.Combine(_dataFolder, Guid.NewGuid().ToString("N") + ".wav");
             var pcm = new MemoryStream();
             var w = new BinaryWriter(pcm);
             for (int p = 0; p + 1 < secondsAndAmplitude.Length; p += 2)
