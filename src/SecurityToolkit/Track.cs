@@ -20,7 +20,7 @@ namespace SecurityToolkit
 
         public string CreationDate
         {
-            get { return _date.ToString("dd/MM/yyyy hh:mm:ss"); }
+            get { return _date.ToString("dd/MM/yyyy HH:mm:ss"); }
         }
 
         public string FilePath

@@ -24,6 +24,9 @@ namespace UltimateRecorder
                 cam = new SecurityCam();
                 cam.RecordType = SecurityCam.CamDetectType.Audio;
                 cam.ActivityDetectionType = SecurityCam.CamDetectType.Audio;
+                cam.OnErrorMessage += (s, e) => Dispatcher.BeginInvoke(() => Utils.ShowMessage(e.Message, "Error"));
+                // Closing the app ends the recording, so its file is complete.
+                PhoneApplicationService.Current.Closing += (s, e) => StopRecording();
 
                 // The status line shows the recorded seconds and the volume once a second.
                 tmrStatus = new DispatcherTimer();
@@ -83,6 +86,8 @@ namespace UltimateRecorder
         private void mnuRecordings_Click(object sender, EventArgs e)
         {
             Utils.ClickFeedback();
+            // The list reads each file, so the recording ends first.
+            StopRecording();
             NavigationService.Navigate(new Uri("/pages/RecordingsPage.xaml?audio", UriKind.Relative));
         }
 

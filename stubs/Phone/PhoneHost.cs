@@ -161,6 +161,7 @@ namespace Phone
             var args = rest.Split(new[] { ' ' }, 2);
             var list = List();
             int n = int.Parse(args[0]);
+            if (n >= list.Containers.Count) { Report("No item " + n); return; }
             list.SelectedIndex = n;
             var e = new GestureEventArgs();
             if (args.Length > 1)
@@ -239,10 +240,11 @@ namespace Phone
                     sb.AppendLine("  appbar: " + string.Join(" ", bar.Buttons.Concat(bar.MenuItems).OfType<ApplicationBarMenuItem>()
                         .Select(b => "[" + b.Text + (b.IsEnabled ? "" : " (disabled)") + "]")));
             }
-            lock (PopUp<string, PopUpResult>.OpenPopups)
-                foreach (var p in PopUp<string, PopUpResult>.OpenPopups.OfType<ActionPopUp<string, PopUpResult>>())
-                    sb.AppendLine("  popup " + p.GetType().Name + ": " + p.Title + ": " + Flat(p.Message)
-                        + (p is InputPrompt ? " \"" + ((InputPrompt)p).Value + "\"" : "") + (p.IsCancelVisible ? " [ok/cancel]" : " [ok]"));
+            if (page != null)
+                lock (PopUp<string, PopUpResult>.OpenPopups)
+                    foreach (var p in PopUp<string, PopUpResult>.OpenPopups.OfType<ActionPopUp<string, PopUpResult>>())
+                        sb.AppendLine("  popup " + p.GetType().Name + ": " + p.Title + ": " + Flat(p.Message)
+                            + (p is InputPrompt ? " \"" + ((InputPrompt)p).Value + "\"" : "") + (p.IsCancelVisible ? " [ok/cancel]" : " [ok]"));
             var box = MessageBox.Open;
             if (box != null) sb.AppendLine("  messagebox: " + box[0] + ": " + Flat(box[1]) + " [" + box[2] + "]");
             foreach (var r in TakeReports()) sb.AppendLine("  * " + Flat(r));

@@ -242,7 +242,7 @@ namespace UltimateRecorder.Tests
                 for (int p = 0; p < 8; p++) if (p < moved) f[p * 4 + 1] = f[p * 4 + 2] = f[p * 4 + 3] = 250;
                 return f;
             };
-            foreach (var f in new[] { frame(0), frame(2), frame(3), frame(3), frame(3), frame(0), frame(8), frame(0), frame(0) })
+            foreach (var f in new[] { frame(0), frame(2), frame(3), frame(3), frame(3), frame(0), frame(8), frame(0), frame(0), frame(2) })
             {
                 sink.Sample(0, 0, f);
                 Thread.Sleep(50);

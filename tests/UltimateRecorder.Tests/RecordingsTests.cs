@@ -241,13 +241,15 @@ namespace UltimateRecorder.Tests
         [InlineData("20261214015808_5.wav", 5, "20261214015808", "20261214015808 (00:05)", "00:05")]
         [InlineData("my_rec_3725.wav", 3725, "my_rec", "my_rec (01:02:05)", "01:02:05")]
         [InlineData("pic.bmp", 0, "pic", "pic", "00:00")]
-        public void TrackNamesCutTheGuidAndShowTheDuration(string name, int seconds, string shortName, string withDuration, string duration)
+        public void TrackNamesCutTheGuidAndShowTheDurationAndDate(string name, int seconds, string shortName, string withDuration, string duration)
         {
-            var t = new Track(Guid.NewGuid() + name, DateTimeOffset.Now, 0, seconds);
+            PhoneApp.Start(); // the app's manifest names the app whose names are cut
+            var t = new Track(Guid.NewGuid() + name, new DateTimeOffset(2026, 12, 14, 14, 30, 5, TimeSpan.Zero), 0, seconds);
             Assert.Equal(shortName, t.FileNameShort);
             Assert.Equal(withDuration, t.FileNameWDuration);
             Assert.Equal(duration, t.Duration);
             Assert.Equal("saved/" + t.FileName, t.FilePath);
+            Assert.Equal("14/12/2026 14:30:05", t.CreationDate);
         }
     }
 }

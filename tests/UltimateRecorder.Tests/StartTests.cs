@@ -35,6 +35,9 @@ namespace UltimateRecorder.Tests
             Assert.Equal(wav.Length - 44, dataBytes);
             Assert.InRange(dataBytes / 32000.0, 2, 5);
             Assert.Equal(dataBytes / 32000, seconds);
+
+            PhoneApp.Do("tap record");
+            Assert.Contains("Total files: 2", PhoneApp.Do("tap recordings")); // the recording ends and is listed
         }
 
         [Fact]
@@ -51,9 +54,10 @@ namespace UltimateRecorder.Tests
             Assert.Single(PhoneApp.SavedFiles());
             Assert.DoesNotContain("(deactivated)", PhoneApp.Do("activate"));
 
-            AppSettings.SaveSetting(AppSettings.Settings.RecorderLastFileName, "saved/x");
+            PhoneApp.Do("tap record");
             System.Windows.Deployment.Current.Dispatcher.Invoke(() => Microsoft.Phone.Shell.PhoneApplicationService.Current.RaiseClosing());
             Assert.Equal(string.Empty, AppSettings.GetSetting(AppSettings.Settings.RecorderLastFileName, "x"));
+            Assert.All(PhoneApp.SavedFiles(), f => Assert.Matches("_[0-9]+\\.wav$", f)); // the recording ended on Closing
         }
     }
 }

@@ -35,6 +35,30 @@ namespace UltimateRecorder.Tests
             return s;
         }
 
+        /// <summary>A socket that takes the group's datagrams on the loopback interface, as any peer does.</summary>
+        private static Socket GroupListener(int port)
+        {
+            var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            s.Bind(new IPEndPoint(IPAddress.Any, port));
+            s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(Group, IPAddress.Loopback));
+            return s;
+        }
+
+        /// <summary>Waits for the datagram on s, skipping others, for at most ms milliseconds.</summary>
+        private static bool Awaits(Socket s, byte[] datagram, int ms)
+        {
+            IPEndPoint from;
+            var until = DateTime.Now.AddMilliseconds(ms);
+            try
+            {
+                for (s.ReceiveTimeout = ms; DateTime.Now < until; s.ReceiveTimeout = Math.Max(1, (int)(until - DateTime.Now).TotalMilliseconds))
+                    if (Receive(s, out from).SequenceEqual(datagram)) return true;
+            }
+            catch (SocketException) { }
+            return false;
+        }
+
         private static byte[] Receive(Socket s, out IPEndPoint from)
         {
             var buffer = new byte[65536];
@@ -87,6 +111,7 @@ namespace UltimateRecorder.Tests
             var pc = new Pc();
             try
             {
+                Assert.Contains("Waiting for a PC on Wi-Fi", PhoneApp.Do("screen"));
                 Next(pc.Events, 10, x => x == "dir");
                 Assert.Equal(files.OrderBy(x => x), pc.Dir.Select(t => t.FileName).OrderBy(x => x));
                 foreach (var name in files)
@@ -178,26 +203,30 @@ namespace UltimateRecorder.Tests
         }
 
         [Fact]
-        public void WhoAmIAddsAPeerOnceByNameAndAnswersOnlyANewOne_KeepAliveWithANonzeroByteIsRejected()
+        public void WhoAmIAddsAPeerOnceByNameAndAnswersOnlyANewOne_KeepAliveWithANonzeroByteIsRejected_IdleAnnounces()
         {
             var b = new UDPBroadcaster(1024, "224.0.1.11", 54342);
+            var whoAmIA = new UDPacket(eCommands.eWhoAmI, "PC-A").ByteArray;
             var events = new BlockingCollection<string>();
             b.OnJoined += (s, e) => events.Add("joined " + e.Value);
             b.NewPeer += (s, e) => events.Add("peer " + e.Value.MachineName + " " + e.Value.IpEndPoint.Port);
             b.OnErrorMessage += (s, e) => events.Add("error " + e.Message);
-            b.Join("PC-A");
-            Next(events, 5, x => x == "joined True");
+            using (var group54342 = GroupListener(54342))
             using (var x1 = RawPeer())
             using (var x2 = RawPeer())
             {
+                b.Join("PC-A");
+                Next(events, 5, x => x == "joined True");
                 try
                 {
+                    Assert.True(Awaits(group54342, whoAmIA, 1000)); // announced on joining
                     var group = new IPEndPoint(Group, 54342);
                     var whoAmIX = new UDPacket(eCommands.eWhoAmI, "X").ByteArray;
                     IPEndPoint from;
                     x1.SendTo(whoAmIX, group);
                     Assert.Equal("peer X " + ((IPEndPoint)x1.LocalEndPoint).Port, Next(events));
-                    Assert.Equal(new UDPacket(eCommands.eWhoAmI, "PC-A").ByteArray, Receive(x1, out from));
+                    Assert.Equal(whoAmIA, Receive(x1, out from));
+                    Assert.True(Awaits(group54342, whoAmIA, 1000)); // and to the group, for a new peer
 
                     x1.ReceiveTimeout = x2.ReceiveTimeout = 700;
                     x1.SendTo(whoAmIX, group);
@@ -210,6 +239,10 @@ namespace UltimateRecorder.Tests
                     x1.SendTo(new byte[] { 0, 0, 0, 0, 0, 1 }, group);
                     Assert.Contains("Unexpected value in keepalive datagram", Next(events));
                     Assert.Empty(events);
+
+                    // Idle for a second, it announces itself again on the 3-second tick.
+                    while (Awaits(group54342, whoAmIA, 100)) { }
+                    Assert.True(Awaits(group54342, whoAmIA, 3500));
                 }
                 finally { b.Leave(); }
             }
