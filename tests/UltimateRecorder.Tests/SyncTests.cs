@@ -45,18 +45,17 @@ namespace UltimateRecorder.Tests
             return s;
         }
 
-        /// <summary>Waits for the datagram on s, skipping others, for at most ms milliseconds.</summary>
+        /// <summary>Waits for the datagram on s, skipping others; false when ms pass with nothing.</summary>
         private static bool Awaits(Socket s, byte[] datagram, int ms)
         {
             IPEndPoint from;
-            var until = DateTime.Now.AddMilliseconds(ms);
+            s.ReceiveTimeout = ms;
             try
             {
-                for (s.ReceiveTimeout = ms; DateTime.Now < until; s.ReceiveTimeout = Math.Max(1, (int)(until - DateTime.Now).TotalMilliseconds))
-                    if (Receive(s, out from).SequenceEqual(datagram)) return true;
+                while (!Receive(s, out from).SequenceEqual(datagram)) { }
+                return true;
             }
-            catch (SocketException) { }
-            return false;
+            catch (SocketException) { return false; }
         }
 
         private static byte[] Receive(Socket s, out IPEndPoint from)
