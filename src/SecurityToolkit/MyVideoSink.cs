@@ -384,10 +384,8 @@ namespace SecurityToolkit
         // Will convert a 32bppPixels ARGB buffer to 8bppPixels buffer
         byte[] To8bppByteArray(byte[] ARGB32bppBuffer)
         {
-            // The output has the full 32bpp length, but only the first quarter is filled: one grey
-            // byte per 4-byte pixel. For 640x480 that is 1,228,800 bytes, of which the first
-            // 307,200 are used.
-            byte[] bitmapArray = new byte[ARGB32bppBuffer.Length];
+            // One grey byte per 4-byte pixel: for 640x480 that is 307,200 bytes.
+            byte[] bitmapArray = new byte[ARGB32bppBuffer.Length / 4];
 
             int counter = 0;
             for (int i = 0; i < ARGB32bppBuffer.Length; i = i + 4)

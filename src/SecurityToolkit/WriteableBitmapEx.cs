@@ -109,7 +109,7 @@ namespace SecurityToolkit
         }
 
         /// <summary>
-        /// Creates an empty image file in the "saved" folder of isolated storage.
+        /// Saves the bitmap as a JPEG file in the "saved" folder of isolated storage.
         /// </summary>
         /// <param name="bmp">Bitmap</param>
         /// <param name="fileName">Name of image file</param>
@@ -129,6 +129,7 @@ namespace SecurityToolkit
 
                 using (IsolatedStorageFileStream stream = new IsolatedStorageFileStream("saved/" + fileName, FileMode.Create, FileAccess.Write, storage))
                 {
+                    bmp.SaveJpeg(stream, bmp.PixelWidth, bmp.PixelHeight, 0, 80);
                 }
             }
         }

@@ -120,6 +120,21 @@ namespace UltimateRecorder.Tests
         }
 
         [Fact]
+        public void SoundBeforeAnyMotionRecordsAClipWithItsSnapshot()
+        {
+            // A still scene; a tone at second 2, after the 1 s delay.
+            var cam = NewCam(PhoneApp.MakeWav(2, 0, 0.5, 8000, 3, 0), Scene(0), 1, 1, 1);
+            int clips = 0;
+            cam.Recording += (s, e) => { if (!e.Value) clips++; };
+            UI(() => { cam.ActivityDetectionType = SecurityCam.CamDetectType.AudioVideo; cam.RecordType = SecurityCam.CamDetectType.Video; cam.AudioThreshold = 1000; cam.StartActivityDetection(true); });
+            Assert.True(WaitFor(() => clips == 1, 8000));
+            UI(() => cam.Dispose());
+            var mp4 = Assert.Single(PhoneApp.SavedFiles(), f => f.EndsWith(".mp4"));
+            using (var jpg = SixLabors.ImageSharp.Image.Load<Rgba32>(PhoneApp.ReadSaved(mp4.Substring(0, 14) + ".jpg")))
+                Assert.Equal(640, jpg.Width);
+        }
+
+        [Fact]
         public void ManualClipAndAudioRecordingsAndPause()
         {
             var cam = NewCam(PhoneApp.MakeWav(10, 8000), Scene(0, 1), 10);
@@ -172,7 +187,9 @@ namespace UltimateRecorder.Tests
             var grey = bmp.ToGrayscale().Pixels[400 * 640 + 500];
             Assert.Equal(new WriteableBitmap(1, 1).From8bppByteArray(new[] { WriteableBitmapEx.ARGBToGray(grey) }).Pixels[0], grey);
             bmp.ToIsolatedStorage("copy");
-            Assert.Contains("copy.jpg", PhoneApp.SavedFiles());
+            var copy = new WriteableBitmap(1, 1).FromIsolatedStorage("saved/copy.jpg");
+            Assert.Equal(480, copy.PixelHeight);
+            Assert.InRange((copy.Pixels[400 * 640 + 500] >> 8) & 255, 160, 200);
         }
 
         [Fact]
