@@ -37,20 +37,6 @@ namespace Venetasoft.WP7
             }
         }
 
-        public virtual void RaiseDebugInfo(object sender, StringEventArgs e, DebugInfoType infoType = DebugInfoType.Error, LayerType layer = LayerType.All)
-        {
-            try
-            {
-                if (OnDebugInfo != null)
-                {
-                    OnDebugInfo(sender, new DebugInfoEventArgs(e.Value, infoType, layer));
-                }
-            }
-            catch (Exception)
-            {
-            }
-        }
-
         public virtual void RaiseDebugInfo(object sender, string message, DebugInfoType infoType = DebugInfoType.Info, LayerType layer = LayerType.All)
         {
             try
@@ -86,20 +72,6 @@ namespace Venetasoft.WP7
                 if (OnErrorMessage != null)
                 {
                     OnErrorMessage(sender, new ErrorEventArgs(exception.Message + Environment.NewLine + Base.InnersEx(exception), severity, layer, exception));
-                }
-            }
-            catch (Exception)
-            {
-            }
-        }
-
-        public virtual void RaiseError(object sender, StringEventArgs e, SeverityType severity = SeverityType.Error, LayerType layer = LayerType.All)
-        {
-            try
-            {
-                if (OnErrorMessage != null)
-                {
-                    OnErrorMessage(sender, new ErrorEventArgs(e.Value, severity, layer));
                 }
             }
             catch (Exception)
