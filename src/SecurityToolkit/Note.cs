@@ -19,8 +19,8 @@ namespace SecurityToolkit
             if (null != PropertyChanged)
             {
                 // Raised asynchronously on the UI thread, so setters may be called from background
-                // threads.
-                Deployment.Current.Dispatcher.BeginInvoke(() => this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName)));
+                // threads. The last handler may have left by the time it runs.
+                Deployment.Current.Dispatcher.BeginInvoke(() => { if (null != PropertyChanged) PropertyChanged(this, new PropertyChangedEventArgs(propertyName)); });
             }
         }
 

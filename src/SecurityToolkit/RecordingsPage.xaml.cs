@@ -167,12 +167,14 @@ namespace SecurityToolkit
 
             using (SecurityCam sc = new SecurityCam())
             {
-                // Videos also have a snapshot file, renamed first with the same name substitution.
+                // Videos also have a snapshot file, "saved/" plus the short name and ".jpg", renamed first.
                 if (App.curTrack.FileName.EndsWith(".mp4"))
                 {
-                    sc.RenameFile(App.curTrack.SnapshotFilePath, App.curTrack.SnapshotFilePath.Replace(App.curTrack.FileNameShort, e.Result));
+                    sc.RenameFile(App.curTrack.SnapshotFilePath, "saved/" + e.Result + ".jpg");
                 }
-                sc.RenameFile(App.curTrack.FilePath, App.curTrack.FilePath.Replace(App.curTrack.FileNameShort, e.Result));
+                // Only the short name is replaced: it ends where the duration's "_" (else the extension's ".") begins.
+                int end = App.curTrack.FilePath.LastIndexOf(App.curTrack.FileName.Contains("_") ? "_" : ".");
+                sc.RenameFile(App.curTrack.FilePath, App.curTrack.FilePath.Substring(0, end - App.curTrack.FileNameShort.Length) + e.Result + App.curTrack.FilePath.Substring(end));
             }
 
             // Reloads from storage so the list shows the new names.

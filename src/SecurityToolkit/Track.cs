@@ -201,7 +201,8 @@ namespace SecurityToolkit
         }
 
         /// <summary>
-        /// Only audio icons stay upright; photos and video snapshots are turned 180 degrees.
+        /// Audio icons and the camera icon of a video without snapshot stay upright; photos and
+        /// video snapshots are turned 180 degrees.
         /// </summary>
         public int Rotation
         {
@@ -212,6 +213,9 @@ namespace SecurityToolkit
                 {
                     return 0;
                 }
+                if (_fileName.EndsWith(".mp4"))
+                    using (IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication())
+                        if (!isoStore.FileExists(SnapshotFilePath)) return 0;
                 return 180;
                
             }

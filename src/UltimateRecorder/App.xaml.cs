@@ -205,7 +205,7 @@ namespace UltimateRecorder
         {
             // Marking the exception handled keeps the app running instead of letting it terminate.
             e.Handled = true;
-            Utils.ShowMessage("Application_UnhandledException in " + CurrentPage.ToString(), "Info", false);
+            Utils.ShowMessage("Application_UnhandledException in " + CurrentPage, "Info", false);
         }
         private void Application_Deactivated(object sender, DeactivatedEventArgs e)
         {
@@ -328,8 +328,8 @@ namespace UltimateRecorder
 
         /// <summary>
         /// Each note is stored as "position#value" followed by '\r'. Notes at 5 "intro" and 72
-        /// "end" give "5#intro\r72#end\r". The result is kept under the key "note_" plus the file
-        /// guid.
+        /// "end" give "5#intro\r72#end\r". A '\r' inside a value is stored as '\n', so it cannot end
+        /// the note. The result is kept under the key "note_" plus the file guid.
         /// </summary>
         public static void SerializeNotes(string fileGuid, List<Note> notes)
         {
@@ -337,7 +337,7 @@ namespace UltimateRecorder
             {
                 var sNotes = string.Empty;
                 foreach (var n in notes)
-                    sNotes += n + "\r";
+                    sNotes += n.ToString().Replace('\r', '\n') + "\r";
 
                 AppSettings.SaveSetting("note_" + fileGuid, sNotes);
             }

@@ -95,6 +95,7 @@ namespace System.Windows.Controls
         private TimeSpan _basePosition;
         private Timer _endTimer;
         private MediaStreamSource _mss;
+        private Stream _stream;
         private List<MediaStreamDescription> _streams;
         private Uri _source;
         private bool _autoPlay = true;
@@ -140,17 +141,18 @@ namespace System.Windows.Controls
             }
         }
 
-        /// <summary>Opens a WAV file or the FileSink container.</summary>
+        /// <summary>Opens a WAV file or the FileSink container, read when the UI thread next runs; the stream is the element's until it closes.</summary>
         public void SetSource(Stream stream)
         {
             Close();
             SetState(MediaElementState.Opening);
-            var bytes = new MemoryStream();
-            stream.CopyTo(bytes);
-            TimeSpan? duration = ReadDuration(bytes.ToArray());
+            _stream = stream;
             Dispatcher.BeginInvoke(() =>
             {
-                if (_state != MediaElementState.Opening) return;
+                if (_state != MediaElementState.Opening || _stream != stream) return;
+                var bytes = new MemoryStream();
+                try { stream.CopyTo(bytes); } catch (Exception e) { Fail(e); return; }
+                TimeSpan? duration = ReadDuration(bytes.ToArray());
                 if (duration == null) { Fail(new InvalidDataException("Unsupported media")); return; }
                 Opened(duration.Value);
             });
@@ -231,6 +233,7 @@ namespace System.Windows.Controls
             NaturalDuration = new Duration();
             ArmEnd();
             if (mss != null) { mss.CloseMedia(); mss.Element = null; }
+            if (_stream != null) { _stream.Dispose(); _stream = null; }
             SetState(MediaElementState.Closed);
         }
 

@@ -234,7 +234,19 @@ namespace UltimateRecorder.Tests
             Assert.Equal(new[] { "intro", "take #2: end" }, back.Select(n => n.Value));
             Assert.Empty(App.DeserializeNotes(""));
             Assert.Equal("9#x", Assert.Single(App.DeserializeNotes("9#x")).ToString());
+            App.SerializeNotes("g", new List<Note> { new Note(3, "two\rlines") });
+            Assert.Equal("two\nlines", Assert.Single(App.DeserializeNotes(AppSettings.GetSetting("note_g", ""))).Value);
             AppSettings.DeleteKeys("note_g");
+        }
+
+        [Fact]
+        public void NoteChangeIsDroppedWhenItsLastHandlerLeavesBeforeItIsRaised()
+        {
+            PhoneApp.Start();
+            var note = new Note(1, "a");
+            System.ComponentModel.PropertyChangedEventHandler handler = (s, e) => { };
+            Deployment.Current.Dispatcher.Invoke(() => { note.PropertyChanged += handler; note.Value = "b"; note.PropertyChanged -= handler; });
+            Assert.DoesNotContain("Application_UnhandledException", PhoneApp.Do("screen"));
         }
 
         [Theory]

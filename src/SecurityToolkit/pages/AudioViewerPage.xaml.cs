@@ -265,10 +265,9 @@ namespace SecurityToolkit.pages
                 using (IsolatedStorageFile isf = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                     if (!isf.FileExists(path)) return;
-                    using (IsolatedStorageFileStream mediaStream = isf.OpenFile(path, FileMode.Open))
-                    {
-                        mediaPlayer.SetSource(mediaStream);
-                    }
+                    // The player reads the stream after SetSource returns and releases it when closed.
+                    IsolatedStorageFileStream mediaStream = isf.OpenFile(path, FileMode.Open);
+                    mediaPlayer.SetSource(mediaStream);
                 }
             }
             catch (Exception ex)
