@@ -54,6 +54,7 @@ namespace SecurityToolkit
         private Stream lastLiveVideoFrame;
         private Queue<Sample> videoBufferList = new Queue<Sample>();
         private Queue<Sample> audioBufferList = new Queue<Sample>();
+        private object lockerBufferList = new object();
 
         /// <summary>
         /// All of the Raise methods swallow exceptions thrown by handlers, so a faulty listener
@@ -192,18 +193,24 @@ namespace SecurityToolkit
         public double AudioSps { get { return averAudio.GetAverage(0); } }
 
         /// <summary>
-        /// These queues are not locked, while the consumers dequeue on threads started by
-        /// GetSampleAsync.
+        /// The queues and their rates are shared under lockerBufferList with the consumers,
+        /// which dequeue on threads started by GetSampleAsync.
         /// </summary>
         public void AddVideoSample(Sample s)
         {
-            videoBufferList.Enqueue(s);
-            averVideo.AddSample();
+            lock (lockerBufferList)
+            {
+                videoBufferList.Enqueue(s);
+                averVideo.AddSample();
+            }
         }
         public void AddAudioSample(Sample s)
         {
-            audioBufferList.Enqueue(s);
-            averAudio.AddSample();
+            lock (lockerBufferList)
+            {
+                audioBufferList.Enqueue(s);
+                averAudio.AddSample();
+            }
         }
         public double Fps { get { return _speed; } }
 
@@ -290,15 +297,15 @@ namespace SecurityToolkit
             RaiseDebugInfo(this, debugInfo, DebugInfoType.Info);
 
             // Each request is served on a new thread so the pipeline's calling thread is not
-            // blocked.
+            // blocked; the thread holds lockerBufferList while it reads the queues.
             if (mediaStreamType == MediaStreamType.Video)
             {
-                Thread thr = new Thread(GetVideoSample);
+                Thread thr = new Thread(() => { lock (lockerBufferList) GetVideoSample(); });
                 thr.Start();
             }
             else if (mediaStreamType == MediaStreamType.Audio)
             {
-                Thread thr = new Thread(GetAudioSample);
+                Thread thr = new Thread(() => { lock (lockerBufferList) GetAudioSample(); });
                 thr.Start();
             }
         }
@@ -491,31 +498,37 @@ namespace SecurityToolkit
         {
             RaiseDebugInfo(this, "CloseMedia()", DebugInfoType.Info);
 
-            if (videoBufferList != null)
-                videoBufferList.Clear();
+            lock (lockerBufferList)
+            {
+                if (videoBufferList != null)
+                    videoBufferList.Clear();
 
-            if (audioBufferList != null)
-                audioBufferList.Clear();
+                if (audioBufferList != null)
+                    audioBufferList.Clear();
 
-            lastLiveVideoFrame = null;
-            _currentVideoTimeStamp = 0;
-            _currentAudioTimeStamp = 0;
+                lastLiveVideoFrame = null;
+                _currentVideoTimeStamp = 0;
+                _currentAudioTimeStamp = 0;
+            }
         }
 
         /// <summary>
-        /// After this the queues are null, so adding samples throws; a GetSample thread already
-        /// running returns early through the _isDisposed check.
+        /// After this the queues are null, so adding samples throws; a GetSample thread waiting
+        /// for lockerBufferList returns early through the _isDisposed check.
         /// </summary>
         public void Dispose()
         {
-            _isDisposed = true;
-            CloseMedia();
-            averVideo.Dispose();
-            averVideo = null;
-            averAudio.Dispose();
-            averAudio = null;
-            videoBufferList = null;
-            audioBufferList = null;
+            lock (lockerBufferList)
+            {
+                _isDisposed = true;
+                CloseMedia();
+                averVideo.Dispose();
+                averVideo = null;
+                averAudio.Dispose();
+                averAudio = null;
+                videoBufferList = null;
+                audioBufferList = null;
+            }
         }
     }
 }

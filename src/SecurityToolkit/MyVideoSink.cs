@@ -125,8 +125,14 @@ namespace SecurityToolkit
             // The flag drops frames that arrive while the previous one is still being processed,
             // so samples are skipped rather than queued.
             busySampling = true;
-            ProcessSample(sampleData);
-            busySampling = false;
+            try
+            {
+                ProcessSample(sampleData);
+            }
+            finally
+            {
+                busySampling = false;
+            }
         }
 
         void ProcessSample(byte[] sampleData)
@@ -191,15 +197,15 @@ namespace SecurityToolkit
                     // Use the unWrinkeled lastCaptured for display of the detected image
                     if (vidFormat.PixelFormat == PixelFormatType.Format8bppGrayscale && lastCaptured8bppPixels != null)
                     {
-                        // This is allocated once and reused, so it holds the frame that started
+                        // This is reused while its size fits, so it holds the frame that started
                         // the latest motion event, in the current pixel format.
-                        if (lastMotionDetectBmp == null)
+                        if (lastMotionDetectBmp == null || lastMotionDetectBmp.Length != lastCaptured8bppPixels.Length)
                             lastMotionDetectBmp = new byte[lastCaptured8bppPixels.Length];
                         Buffer.BlockCopy(lastCaptured8bppPixels, 0, lastMotionDetectBmp, 0, lastCaptured8bppPixels.Length);
                     }
                     else if (lastCaptured32bppPixels != null)
                     {
-                        if (lastMotionDetectBmp == null)
+                        if (lastMotionDetectBmp == null || lastMotionDetectBmp.Length != lastCaptured32bppPixels.Length)
                             lastMotionDetectBmp = new byte[lastCaptured32bppPixels.Length];
                         Buffer.BlockCopy(lastCaptured32bppPixels, 0, lastMotionDetectBmp, 0, lastCaptured32bppPixels.Length);
                     }
@@ -390,7 +396,8 @@ namespace SecurityToolkit
             int counter = 0;
             for (int i = 0; i < ARGB32bppBuffer.Length; i = i + 4)
             {
-                bitmapArray[counter] = ARGBTo8bpp(ARGB32bppBuffer[i], ARGB32bppBuffer[i + 1], ARGB32bppBuffer[i + 2], ARGB32bppBuffer[i + 3]);
+                // Each pixel is stored little-endian as blue, green, red, alpha.
+                bitmapArray[counter] = ARGBTo8bpp(ARGB32bppBuffer[i + 3], ARGB32bppBuffer[i + 2], ARGB32bppBuffer[i + 1], ARGB32bppBuffer[i]);
                 counter++;
             }
 

@@ -102,18 +102,18 @@ namespace SecurityToolkit
             set
             {
                 // Changing the detection type while capturing restarts capture so the sinks are
-                // reconnected for the new type; monitoring is resumed when it was on, otherwise
-                // plain capture restarts.
+                // reconnected for the new type; monitoring is resumed when it was on, keeping
+                // record-on-activity, otherwise plain capture restarts.
                 if (_activityDetectionType != value)
                 {
-                    bool recording = IsRecording;
+                    bool recOnActivity = _recOnActivity;
                     bool act = _isMonitoringActivity;
 
                     _activityDetectionType = value;
                     if (IsCapturing)
                     {
                         StopCapture(false);
-                        if (act) StartActivityDetection(recording);
+                        if (act) StartActivityDetection(recOnActivity);
                         else StartCapture(null, null, true);
                     }
                 }
@@ -312,7 +312,7 @@ namespace SecurityToolkit
                         if (RecordType != CamDetectType.Audio && _recOnActivity && !IsRecording)
                         {
                             //Start recording
-                            string finalPath = "saved/" + _lastActivityDetected_True.ToString("yyyyMMddhhmmss");
+                            string finalPath = "saved/" + _lastActivityDetected_True.ToString("yyyyMMddHHmmss");
 
                             // 1- Save the triggering captured bmp with the media
                             SaveLastMotionCapturedBmp(finalPath);
@@ -433,9 +433,9 @@ namespace SecurityToolkit
                 }
                 return false;
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                RaiseError(this, "StartCapture", e);
                 return false;
             }
 
@@ -611,7 +611,7 @@ namespace SecurityToolkit
                     _fileSinc = new FileSink();
 
                     //filename
-                    if (filePath == "" || filePath.EndsWith("/")) filePath += _curRecStartdate.ToString("yyyyMMddhhmmss") + ".mp4";
+                    if (filePath == "" || filePath.EndsWith("/")) filePath += _curRecStartdate.ToString("yyyyMMddHHmmss") + ".mp4";
                     if (!filePath.ToLower().Trim().EndsWith(".mp4")) filePath += ".mp4";
                     int i = 0;
                     using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
@@ -727,7 +727,7 @@ namespace SecurityToolkit
         {
             WriteableBitmap bmp;
             if ((bmp = GetLastMotionCapturedBmp()) == null) return;
-            if (filePath == "") filePath = DateTime.Now.ToString("yyyyMMddhhmmss");
+            if (filePath == "") filePath = DateTime.Now.ToString("yyyyMMddHHmmss");
             if (!filePath.ToLower().Trim().EndsWith(".jpg")) filePath += ".jpg";
             using (var isoStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
@@ -840,7 +840,7 @@ namespace SecurityToolkit
                     // A missing source is ignored, so renaming twice does nothing.
                     if (isoStore.FileExists(oldName) == false) return;
                     isoStore.MoveFile(oldName, newName);
-                    isoStore.DeleteFile(oldName);
+                    if (isoStore.FileExists(oldName)) isoStore.DeleteFile(oldName);
                 }
             }
             catch (Exception e)

@@ -46,9 +46,10 @@ namespace SecurityToolkit
                 return 1;
             }
 
-            if (numSamples == 0)
+            // All kept samples span one interval fewer than their count, so the rate counts intervals.
+            if (numSamples == 0 || numSamples >= _samples.Count)
             {
-                numSamples = _samples.Count;
+                numSamples = _samples.Count - 1;
             }
 
             int startIdx = 0;

@@ -117,7 +117,7 @@ namespace SecurityToolkit
         {
             if (bmp == null) return;
             // The default name is built from the local time down to the second.
-            if (fileName == "") fileName = DateTime.Now.ToString("yyyyMMddhhmmss");
+            if (fileName == "") fileName = DateTime.Now.ToString("yyyyMMddHHmmss");
             // The extension check ignores case and surrounding spaces; the enum name supplies
             // "jpg" or "bmp".
             if (!fileName.ToLower().Trim().EndsWith("." + format.ToString())) fileName = fileName + "." + format.ToString();
@@ -160,15 +160,15 @@ namespace SecurityToolkit
         /// <returns>8bpp gray buffer</returns>
         public static byte[] To8bppByteArray(byte[] ARGB32bppBuffer)
         {
-            byte[] result = new byte[ARGB32bppBuffer.Length];
+            byte[] result = new byte[ARGB32bppBuffer.Length / 4];
             int count = 0;
 
             // Steps four bytes per pixel, so the buffer length must be a multiple of 4 or reading
             // i + 3 runs past the end.
             for (int i = 0; i < ARGB32bppBuffer.Length; i += 4)
             {
-                // Bytes are passed in buffer order as alpha, red, green, blue.
-                result[count] = ARGBTo8bpp(ARGB32bppBuffer[i], ARGB32bppBuffer[i + 1], ARGB32bppBuffer[i + 2], ARGB32bppBuffer[i + 3]);
+                // Each pixel is stored little-endian as blue, green, red, alpha.
+                result[count] = ARGBTo8bpp(ARGB32bppBuffer[i + 3], ARGB32bppBuffer[i + 2], ARGB32bppBuffer[i + 1], ARGB32bppBuffer[i]);
                 count++;
             }
 

@@ -183,6 +183,7 @@ namespace UltimateRecorder.Tests
             Assert.InRange((bmp.Pixels[200 * 640 + 200] >> 8) & 255, 0, 60); // the square, dark or still red
             var bytes = bmp.To32bppByteArray();
             Assert.Equal(640 * 480 * 4, bytes.Length);
+            Assert.Equal(bmp.Pixels.Select(WriteableBitmapEx.ARGBToGray), WriteableBitmapEx.To8bppByteArray(bytes)); // a byte a pixel, of R, G, B
             Assert.Equal(bmp.Pixels, new WriteableBitmap(640, 480).From32bppByteArray(bytes).Pixels);
             var grey = bmp.ToGrayscale().Pixels[400 * 640 + 500];
             Assert.Equal(new WriteableBitmap(1, 1).From8bppByteArray(new[] { WriteableBitmapEx.ARGBToGray(grey) }).Pixels[0], grey);
@@ -268,6 +269,27 @@ namespace UltimateRecorder.Tests
             Assert.Equal(new[] { true, false, true, false }, edges);
             Assert.InRange(sink.FPS, 8, 21);
             Assert.Equal(frame(0), sink.GetLastMotionCapturedBmp(false).To32bppByteArray()); // the frame that began the last motion
+
+            // Motion in grayscale at 8x4, then in 32bpp: an opaque blue square comes on black (bytes B, G, R, A).
+            sink.Started(new VideoFormat(PixelFormatType.Format8bppGrayscale, 8, 4, 10));
+            sink.Sample(0, 0, new byte[32]);
+            sink.Sample(0, 0, Enumerable.Repeat((byte)250, 32).ToArray());
+            sink.Started(new VideoFormat(PixelFormatType.Format32bppArgb, 8, 4, 10));
+            Func<byte, byte[]> blue = b => Enumerable.Range(0, 128).Select(i => (byte)(i % 4 == 0 ? b : i % 4 == 3 ? 255 : 0)).ToArray();
+            sink.Sample(0, 0, blue(0));
+            sink.Sample(0, 0, blue(255));
+            Assert.Equal(new[] { true, false, true, false, true, true }, edges);
+            Assert.Equal(blue(255), sink.GetLastMotionCapturedBmp(false).To32bppByteArray());
+        }
+
+        [Fact]
+        public void ChangingTheDetectionTypeWhileMonitoringKeepsRecordingOnActivity()
+        {
+            var cam = NewCam(null, Scene(0), 10);
+            UI(() => cam.StartActivityDetection(true));
+            UI(() => cam.ActivityDetectionType = SecurityCam.CamDetectType.Video);
+            Assert.True(cam.RecOnActivity);
+            UI(() => cam.Dispose());
         }
 
         [Fact]
@@ -278,8 +300,8 @@ namespace UltimateRecorder.Tests
             avg.AddSample();
             Assert.Equal(1, avg.GetAverage());
             for (int i = 0; i < 4; i++) { Thread.Sleep(100); avg.AddSample(); }
-            // 3 kept samples over 0.2 s; the last 2 over the span from the sample before them.
-            Assert.InRange(avg.GetAverage(), 10, 15);
+            // 3 kept samples: 2 intervals over 0.2 s; the last 2 over the span from the sample before them.
+            Assert.InRange(avg.GetAverage(), 6.6, 10);
             Assert.InRange(avg.GetAverage(2), 6.6, 10);
             Assert.Equal(1, avg.GetAverage(1));
         }
