@@ -552,7 +552,7 @@ namespace SecurityToolkit
                             // A WhoAmI is sent only if nothing was sent in the last second. With
                             // the 3-second tick, the device announces itself at most every 3
                             // seconds while idle.
-                            int ms = (int)DateTime.Now.Subtract(this.lastSendData).TotalMilliseconds;
+                            double ms = DateTime.Now.Subtract(this.lastSendData).TotalMilliseconds;
 
                             if (ms>1000)
                             {

@@ -47,14 +47,16 @@ namespace SecurityToolkit
             try
             {
                 // Reopening always replaces the client, so a socket from a failed or reset join is
-                // not reused.
+                // not reused. The new client joins again, even if the old one was joined.
                 if (this.Client != null)
                 {
                     this.Client.Dispose();
                     this.Client = null;
+                    this.IsJoined = false;
                 }
                 
                 this.Client = new UdpAnySourceMulticastClient(IPAddress.Parse(Address), Port);
+                this.IsDisposed = false;
 
                 // _joinPending stops repeated Open calls from starting a second BeginJoinGroup
                 // before the first finishes.
@@ -70,6 +72,7 @@ namespace SecurityToolkit
                         // been disposed by then.
                         if (this.Client == null)
                         {
+                            this._joinPending = false;
                             return;
                         }
 
@@ -90,6 +93,9 @@ namespace SecurityToolkit
         {
             try
             {
+                // The join is over, whether it succeeded or not, so a later Open may start another.
+                this._joinPending = false;
+
                 if (this.Client != null)
                 {
                     this.Client.EndJoinGroup(result);
@@ -102,7 +108,6 @@ namespace SecurityToolkit
                 // Buffer sizes and loopback are set only after the join completes. With loopback
                 // off, the device does not receive its own multicasts.
                 this.IsJoined = true;
-                this._joinPending = false;
 
                 this.Client.ReceiveBufferSize = this.MaxBufferSize;
                 this.Client.SendBufferSize = this.MaxBufferSize;
@@ -133,7 +138,8 @@ namespace SecurityToolkit
 
             this.IsJoined = false;
 
-            base.Dispose();
+            // Not base.Dispose, which runs once: a channel that was opened again must close again.
+            this.DisposeBaseManagedResource();
         }
 
         public void Send(string format, params object[] args)
@@ -169,9 +175,8 @@ namespace SecurityToolkit
             {
                 if (this.IsJoined)
                 {
-                   // A lone zero byte is sent but not kept as lastSentDatagram. An empty array
-                   // throws IndexOutOfRange here, and that is not caught.
-                   if (data.Length>1 || data[0]!=0)
+                   // A lone zero byte is sent but not kept as lastSentDatagram.
+                   if (data.Length!=1 || data[0]!=0)
                    {
                        this.lastSentDatagram = new byte[data.Length];
                        Buffer.BlockCopy(data, 0, this.lastSentDatagram, 0, this.lastSentDatagram.Length);
@@ -217,8 +222,8 @@ namespace SecurityToolkit
                     return;
                 }
 
-                // Any non-socket send failure is handled by reopening the channel. Close disposes
-                // this object first, and Open then builds a new client anyway.
+                // Any non-socket send failure is handled by reopening the channel. Close releases
+                // the client first, and Open then builds a new one.
                 this.Close();
                 this.Open();
             }

@@ -74,9 +74,9 @@ namespace UltimateRecorder.Tests
             public IPEndPoint Phone;
             public System.Collections.Generic.List<Track> Dir;
 
-            public Pc(int port = 54330)
+            public Pc(int port = 54330, int size = 16384)
             {
-                B = new UDPFileBroadcaster(16384, "224.0.1.11", port);
+                B = new UDPFileBroadcaster(size, "224.0.1.11", port);
                 B.Started += (s, e) => Events.Add("started " + e.Value);
                 B.NewPeer += (s, e) => { if (e.Value.MachineName.Contains("WP7")) Phone = e.Value.IpEndPoint; };
                 B.DirResponse += (s, e) => { Dir = e.Value; Events.Add("dir"); };
@@ -175,6 +175,52 @@ namespace UltimateRecorder.Tests
         }
 
         [Fact]
+        public void AListingOfManyMultibyteNamesIsCutToWholeLinesThatFitThePcsBuffer()
+        {
+            var names = Enumerable.Range(0, 40).Select(i => "€€€€€€€€€€_" + i + ".wav").ToList();
+            var phone = new UDPFileBroadcaster(1024, "224.0.1.11", 54345);
+            phone.Start(names.Select(n => new Track(n, DateTimeOffset.Now, 1000, 1)).ToList());
+            var pc = new Pc(54345, 1024);
+            try
+            {
+                Next(pc.Events, 10, x => x == "dir");
+                Assert.NotEmpty(pc.Dir);
+                Assert.Equal(names.Take(pc.Dir.Count), pc.Dir.Select(t => t.FileName));
+            }
+            finally { pc.B.Stop(); phone.Stop(); }
+        }
+
+        [Fact]
+        public void AChannelJoinsWhenOpenedAgainAfterAClosedQueuedJoinOrAClose_AndStopsReceivingOnEachClose()
+        {
+            var ch = new UdpAnySourceMulticastChannel(Group, 54346);
+            var events = new BlockingCollection<string>();
+            ch.Joined += (s, e) => events.Add("joined");
+            ch.PacketReceived += (s, e) => events.Add(Encoding.UTF8.GetString(e.Data).TrimEnd('\0'));
+            var ui = System.Windows.Deployment.Current.Dispatcher;
+            var group = new IPEndPoint(Group, 54346);
+            using (var peer = RawPeer())
+            {
+                try
+                {
+                    // Closed before its queued join runs, then opened again.
+                    ui.BeginInvoke(() => { ch.Open(); ch.Close(); ui.BeginInvoke(ch.Open); });
+                    Assert.Equal("joined", Next(events));
+                    // Closed and opened again, as after a failed send, it receives; closed again, it stops.
+                    ch.Close();
+                    ch.Open();
+                    Assert.Equal("joined", Next(events));
+                    peer.SendTo(Encoding.UTF8.GetBytes("hi"), group);
+                    Assert.Equal("hi", Next(events));
+                    ch.Close();
+                    peer.SendTo(Encoding.UTF8.GetBytes("hi"), group);
+                    Assert.False(events.TryTake(out _, 1000));
+                }
+                finally { ch.Close(); }
+            }
+        }
+
+        [Fact]
         public void UDPacketLayouts()
         {
             Func<int, byte[]> i4 = BitConverter.GetBytes;
@@ -202,7 +248,7 @@ namespace UltimateRecorder.Tests
         }
 
         [Fact]
-        public void WhoAmIAddsAPeerOnceByNameAndAnswersOnlyANewOne_KeepAliveWithANonzeroByteIsRejected_IdleAnnounces()
+        public void WhoAmIAddsAPeerOnceByNameAndAnswersOnlyANewOne_KeepAliveWithANonzeroByteIsRejected_IdleAnnounces_RejoinsAfterALeaveThatKeepsTheChannel()
         {
             var b = new UDPBroadcaster(1024, "224.0.1.11", 54342);
             var whoAmIA = new UDPacket(eCommands.eWhoAmI, "PC-A").ByteArray;
@@ -242,6 +288,12 @@ namespace UltimateRecorder.Tests
                     // Idle for a second, it announces itself again on the 3-second tick.
                     while (Awaits(group54342, whoAmIA, 100)) { }
                     Assert.True(Awaits(group54342, whoAmIA, 3500));
+
+                    b.Leave(false);
+                    b.Join("PC-A");
+                    Assert.Equal("joined True", Next(events));
+                    x1.SendTo(whoAmIX, group);
+                    Assert.Equal("peer X " + ((IPEndPoint)x1.LocalEndPoint).Port, Next(events));
                 }
                 finally { b.Leave(); }
             }

@@ -186,7 +186,7 @@ namespace SecurityToolkit.UDP
                                     track.FileSize + "\t" +
                                     track.Duration_sec + "\r";
 
-                                if (str.Length + part.Length > _broadcaster.BufferSize + 8) break;
+                                if (System.Text.Encoding.UTF8.GetByteCount(str + part) > _broadcaster.BufferSize - 8) break;
 
                                 str += part;
                             }
@@ -199,7 +199,7 @@ namespace SecurityToolkit.UDP
                         int sLen = BitConverter.ToInt32(data, 4);
                         var str2 = System.Text.Encoding.UTF8.GetString(data, 8, sLen);
                         _tracks = new List<Track>();
-                        if (string.IsNullOrEmpty(str2)) return;
+                        if (string.IsNullOrEmpty(str2)) { if (DirResponse != null) DirResponse(this, new ValueEventArgs<List<Track>>(_tracks)); return; }
 
                         var lines = str2.Split(new char[] { '\r' });
 
@@ -318,7 +318,7 @@ namespace SecurityToolkit.UDP
                             return;
                         }
 
-                        var curPos = (int)(100L * file.Position / file.Length);
+                        var curPos = file.Length > 0 ? (int)(100L * file.Position / file.Length) : 100;
                         if (Progress != null) Progress(this, new ValueEventArgs<int>(curPos));
 
                         if (file.Position < file.Length)
@@ -374,7 +374,7 @@ namespace SecurityToolkit.UDP
 
                         file.Write(chunkData, 0, chunkData.Length);
 
-                        var pos = (int)(100L * file.Position) / (int)curTrack.FileSize;
+                        var pos = curTrack.FileSize > 0 ? (int)(100L * file.Position / curTrack.FileSize) : 100;
                         if (Progress != null) Progress(this, new ValueEventArgs<int>(pos));
 
                         if (file.Position >= curTrack.FileSize || cmd == eCommands.eFileEndResponse)
