@@ -214,8 +214,12 @@ namespace SecurityToolkit
                     return 0;
                 }
                 if (_fileName.EndsWith(".mp4"))
+                {
                     using (IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication())
+                    {
                         if (!isoStore.FileExists(SnapshotFilePath)) return 0;
+                    }
+                }
                 return 180;
                
             }
