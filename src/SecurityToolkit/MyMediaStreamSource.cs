@@ -372,7 +372,7 @@ namespace SecurityToolkit
 
             // Audio time always advances by 500 ms whatever the buffer length, so queued buffers
             // should hold 0.5 s each, which is 16000 bytes.
-            _currentAudioTimeStamp += (int)TimeSpan.FromMilliseconds(500).Ticks;
+            _currentAudioTimeStamp += TimeSpan.FromMilliseconds(500).Ticks;
 
             ReportGetSampleCompleted(audioSample);
 

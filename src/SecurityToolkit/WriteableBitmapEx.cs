@@ -85,7 +85,7 @@ namespace SecurityToolkit
                 }
                 using (IsolatedStorageFileStream stream = storage.OpenFile(bmpFilePath, FileMode.Open))
                 {
-                    ((BitmapSource)bmp).SetSource(stream);
+                    bmp.SetSource(stream);
                 }
                 return bmp;
             }
@@ -96,7 +96,7 @@ namespace SecurityToolkit
             try
             {
                 StreamResourceInfo sri = Application.GetResourceStream(new Uri(path, UriKind.Relative));
-                ((BitmapSource)bmp).SetSource(sri.Stream);
+                bmp.SetSource(sri.Stream);
                 return bmp;
             }
             //catch file not found exception and throw more meaningfull one to the user
@@ -144,7 +144,7 @@ namespace SecurityToolkit
             if (bmp == null) return null;
             // The result has the same size as the source, and the source pixels are left
             // unchanged.
-            WriteableBitmap result = new WriteableBitmap(((BitmapSource)bmp).PixelWidth, ((BitmapSource)bmp).PixelHeight);
+            WriteableBitmap result = new WriteableBitmap(bmp.PixelWidth, bmp.PixelHeight);
             for (int i = 0; i < bmp.Pixels.Length; i++)
             {
                 byte gray = ARGBToGray(bmp.Pixels[i]);

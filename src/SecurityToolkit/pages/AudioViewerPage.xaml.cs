@@ -328,7 +328,7 @@ namespace SecurityToolkit.pages
                 _buttonDelete.Click += new EventHandler(buttonDelete_Click);
                 if (path.EndsWith(".mp4") || path.EndsWith(".wav"))
                 {
-                    sliderSeek.Maximum = (double)App.curTrack.Duration_sec;
+                    sliderSeek.Maximum = App.curTrack.Duration_sec;
                     sliderSeek.Visibility = System.Windows.Visibility.Visible;
 
                     _buttonPlay = new ApplicationBarIconButton();
