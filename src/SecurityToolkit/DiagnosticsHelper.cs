@@ -7,7 +7,6 @@ namespace SecurityToolkit
     {
         public static MessageBoxResult SafeShow(string messageBoxText, string caption, MessageBoxButton button)
         {
-            MessageBoxResult res = MessageBoxResult.OK;
             if (Deployment.Current.Dispatcher.CheckAccess())
             {
                 Utils.ShowMessage(messageBoxText, caption, false);
@@ -16,7 +15,7 @@ namespace SecurityToolkit
             {
                 Deployment.Current.Dispatcher.BeginInvoke(() => { Utils.ShowMessage(messageBoxText, caption, false); });
             }
-            return res;
+            return MessageBoxResult.OK;
         }
 
         public static MessageBoxResult SafeShow(string messageBoxText)

@@ -137,9 +137,8 @@ namespace SecurityToolkit
 
                 return ARGBbmp;
             }
-            catch (Exception ERR)
+            catch (Exception)
             {
-                string s = ERR.Message;
                 return null;
             }
         }

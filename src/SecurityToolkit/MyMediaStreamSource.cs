@@ -356,9 +356,7 @@ namespace SecurityToolkit
                     return;
                 }
 
-                byte[] buffer = sample.sampleBuffer;
-                int size = buffer.Length;
-                stream.Write(buffer, 0, size);
+                stream.Write(sample.sampleBuffer, 0, sample.sampleBuffer.Length);
             }
 
             // send the audio stream sample...
@@ -468,8 +466,7 @@ namespace SecurityToolkit
             // For example, at 5 fps each frame advances the timestamp by 0.2 s, which is 2,000,000
             // ticks.
             TimeSpan frameLength = TimeSpan.FromSeconds(1 / _speed);
-            int duration = (int)frameLength.Ticks;
-            _currentVideoTimeStamp += duration;
+            _currentVideoTimeStamp += frameLength.Ticks;
 
             ReportGetSampleCompleted(videoSample);
 

@@ -54,8 +54,7 @@ namespace SecurityToolkit
 
                 // Integer frames per second since the last reset. For example, 50 frames over 2.5
                 // s gives 20, and 59 frames over 3 s gives 19 after truncation.
-                int fps = (int)(frames / startCapture.Elapsed.TotalSeconds);
-                return fps;
+                return (int)(frames / startCapture.Elapsed.TotalSeconds);
             }
         }
 
@@ -337,9 +336,7 @@ namespace SecurityToolkit
                 return null;
 
             WriteableBitmap motionPixelBmp = new WriteableBitmap(vidFormat.PixelWidth, vidFormat.PixelHeight);
-            WriteableBitmap bmpWithMotion = motion.PaintMotionPixels(motionPixelBmp, Colors.Red);
-
-            return bmpWithMotion;
+            return motion.PaintMotionPixels(motionPixelBmp, Colors.Red);
         }
 
         public void Reset()

@@ -21,8 +21,7 @@ namespace SecurityToolkit
 
         public void AddSample()
         {
-            DateTime now = DateTime.Now;
-            _samples.Enqueue(now);
+            _samples.Enqueue(DateTime.Now);
             // The queue holds at most NumSamples timestamps; the oldest is dropped first.
             if (_samples.Count > NumSamples)
                 _samples.Dequeue();
@@ -66,9 +65,7 @@ namespace SecurityToolkit
 
             // Rate is numSamples over the span from startIdx to the newest sample. Equal
             // timestamps give a zero span, so the division yields infinity.
-            var avg = numSamples / totalSeconds;
-            var roundedAvg = Math.Round(avg, 1);
-            return roundedAvg;
+            return Math.Round(numSamples / totalSeconds, 1);
         }
 
         public void Dispose()

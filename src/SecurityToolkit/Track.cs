@@ -130,7 +130,7 @@ namespace SecurityToolkit
             get
             {
                 string localPath = String.Empty;
-                var b = new BitmapImage() { };
+                var b = new BitmapImage();
                 using (IsolatedStorageFile isoStore = IsolatedStorageFile.GetUserStoreForApplication())
                 {
                     if (_fileName.EndsWith(".jpg") || _fileName.EndsWith(".bmp"))

@@ -493,9 +493,6 @@ namespace SecurityToolkit
                         goto default;
                     default:
 
-                        // peer1 is looked up but not used.
-                        UDPeer peer1 = Peers.FirstOrDefault(x=>x.IpEndPoint.Address==e.Source.Address && x.IpEndPoint.Port==e.Source.Port);
-
                         if (NewPacket!=null)
                         {
                             packet.Source = e.Source;

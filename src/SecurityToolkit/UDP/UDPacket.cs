@@ -134,9 +134,7 @@ namespace SecurityToolkit.UDP
         {
             var body = new byte[_datagram.Length - 4];
             Buffer.BlockCopy(_datagram, 4, body, 0, body.Length);
-            var clone = new UDPacket(_commandId, body);
-
-            return clone;
+            return new UDPacket(_commandId, body);
         }
 
         public override string ToString()
@@ -149,15 +147,13 @@ namespace SecurityToolkit.UDP
                 case eCommands.eWhoAmI:
                     {
                         int len1 = BitConverter.ToInt32(_datagram, 4);
-                        string sig = Encoding.UTF8.GetString(_datagram, 8, len1);
-                        par = sig;
+                        par = Encoding.UTF8.GetString(_datagram, 8, len1);
                     } break;
 
                 case eCommands.eFileDownloadRequest:
                     {
                         int len1 = BitConverter.ToInt32(_datagram, 4);
-                        string fixedFileId = Encoding.UTF8.GetString(_datagram, 8, len1);
-                        par = fixedFileId;
+                        par = Encoding.UTF8.GetString(_datagram, 8, len1);
                     } break;
 
                 case eCommands.eFileChunkRequest:
@@ -184,8 +180,7 @@ namespace SecurityToolkit.UDP
                 case eCommands.eError:
                     {
                         int len = BitConverter.ToInt32(_datagram, 4);
-                        string msg = Encoding.UTF8.GetString(_datagram, 8, len);
-                        par = msg;
+                        par = Encoding.UTF8.GetString(_datagram, 8, len);
                     } break;
             }
 

@@ -186,7 +186,7 @@ namespace SecurityToolkit.pages
                 }else
                     if (name.Contains("edit"))
                     {
-                       InputPrompt input = new InputPrompt() { };
+                       InputPrompt input = new InputPrompt();
                         input.InputScope = new InputScope() { Names = { new InputScopeName { NameValue = InputScopeNameValue.Text } } };
                        input.Completed += new EventHandler<PopUpEventArgs<string, PopUpResult>>(inputEditNote_Completed);
                         input.Title = "Edit";
@@ -357,8 +357,7 @@ namespace SecurityToolkit.pages
                     WriteableBitmap wb = new WriteableBitmap(640, 480);
                     wb = WriteableBitmapEx.FromIsolatedStorage(wb, path);
                     imageSnapshot.Source = wb;
-                    var text = App.curTrack.CreationDate.ToString();
-                   textBlockTimeline.Text = "Motion capture: " + text.Substring(0, text.Length);
+                    textBlockTimeline.Text = "Motion capture: " + App.curTrack.CreationDate;
                 }
                 else
                 {
@@ -593,7 +592,7 @@ namespace SecurityToolkit.pages
                 // seconds, not when the prompt is closed.
                 tmpNote = new Note((int)sliderSeek.Value, String.Empty);
 
-                InputPrompt input = new InputPrompt() { };
+                InputPrompt input = new InputPrompt();
                 input.InputScope = new InputScope() { Names = { new InputScopeName { NameValue = InputScopeNameValue.FileName } } };
                 input.Completed += new EventHandler<PopUpEventArgs<string, PopUpResult>>(inputAnnotation_Completed);
                 input.Title = "Annotation";
