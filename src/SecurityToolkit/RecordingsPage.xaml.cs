@@ -262,7 +262,7 @@ namespace SecurityToolkit
                 }
                 files.Clear();
                 DateTimeOffset date;
-                int i;
+                int duration_sec;
                 Track track;
                 bool vid = false;
                 bool aud = false;
@@ -289,18 +289,18 @@ namespace SecurityToolkit
                         if ((fileName.EndsWith(".mp4") && !aud) || (fileName.EndsWith(".wav") && !vid))
                         {
                             date = isolatedStorage.GetCreationTime("saved/" + fileName);
-                            i = 0;
+                            duration_sec = 0;
                             if (fileName.Contains("_"))
                             {
                                 // The number after the last underscore, before the first dot, is
-                                // the track index; e.g. rec_12.mp4 gives 12, and an unparsable
-                                // part leaves 0.
+                                // the duration in seconds; e.g. rec_12.mp4 gives 12, and an
+                                // unparsable part leaves 0.
                                 var parts = fileName.Substring(0, fileName.IndexOf('.')).Split('_');
-                                if (parts.Length > 1) int.TryParse(parts[parts.Length - 1], out i);
+                                if (parts.Length > 1) int.TryParse(parts[parts.Length - 1], out duration_sec);
                             }
                             using (IsolatedStorageFileStream stream = new IsolatedStorageFileStream("saved/" + fileName, FileMode.Open, FileAccess.Read, isolatedStorage))
                             {
-                                track = new Track(fileName, date, stream.Length, i);
+                                track = new Track(fileName, date, stream.Length, duration_sec);
                                 files.Add(track);
                             }
                         }

@@ -409,10 +409,10 @@ namespace SecurityToolkit
 
                 // The parameters are everything after the 4-byte command id, including the zero
                 // padding. With a 1024-byte buffer that is 1020 bytes.
-                byte[] params1 = new byte[ar.Length-sizeof(Int32)];
-                Buffer.BlockCopy(ar, 4, params1, 0, params1.Length);
+                byte[] parameters = new byte[ar.Length-sizeof(Int32)];
+                Buffer.BlockCopy(ar, 4, parameters, 0, parameters.Length);
 
-                UDP.UDPacket packet = new UDP.UDPacket(eCommand, params1);
+                UDP.UDPacket packet = new UDP.UDPacket(eCommand, parameters);
 
                 RaiseDebugInfo(this, "IN  " + e.Source.Address.ToString() + ": " + packet.ToString(),DebugInfoType.Informational);
 
@@ -504,12 +504,12 @@ namespace SecurityToolkit
                 }
 
             }
-            catch (Exception exp1)
+            catch (Exception exp)
             {
-                this.RaiseError(this, "Channel_PacketReceived", exp1);
+                this.RaiseError(this, "Channel_PacketReceived", exp);
                 // The exception text is sent back to the source as an eError packet. If the source
                 // is not joined, this is skipped by SendTo's null check.
-                this.SendError(e.Source, exp1.Message);
+                this.SendError(e.Source, exp.Message);
                 
             }
         }
@@ -534,15 +534,15 @@ namespace SecurityToolkit
             return true;
         }
 
-        private DispatcherTimer _dt;
+        private DispatcherTimer tmrKeepAlive;
 
         private void StartKeepAlive()
         {
-            if (_dt == null)
+            if (tmrKeepAlive == null)
             {
-                _dt = new DispatcherTimer();
-                _dt.Interval = new TimeSpan(0, 0, 3);
-                _dt.Tick += (s, args) =>
+                tmrKeepAlive = new DispatcherTimer();
+                tmrKeepAlive.Interval = new TimeSpan(0, 0, 3);
+                tmrKeepAlive.Tick += (s, args) =>
                     {
                         if (this.Channel != null && this.IsJoined)
                         {
@@ -560,14 +560,14 @@ namespace SecurityToolkit
                         }
                     };
             }
-            _dt.Start();
+            tmrKeepAlive.Start();
         }
 
         private void StopKeepAlive()
         {
-            if (_dt != null)
+            if (tmrKeepAlive != null)
             {
-                _dt.Stop();
+                tmrKeepAlive.Stop();
             }
         }
 

@@ -256,8 +256,8 @@ namespace SecurityToolkit.UDP
 
                     case eCommands.eFileDownloadResponse:
                         var fileSize = BitConverter.ToInt32(data, 4);
-                        var chunk = BitConverter.ToInt32(data, 8);
-                        var name = System.Text.Encoding.UTF8.GetString(data, 12, chunk);
+                        var nameLen = BitConverter.ToInt32(data, 8);
+                        var name = System.Text.Encoding.UTF8.GetString(data, 12, nameLen);
 
                         if (curTrack == null || curTrack.FileName != name)
                         {
@@ -305,10 +305,10 @@ namespace SecurityToolkit.UDP
 
                             curChunkNum = newChunkNum;
 
-                            var reminder = (int)(file.Length - file.Position);
-                            if (reminder > 16000) reminder = 16000;
+                            var remainder = (int)(file.Length - file.Position);
+                            if (remainder > 16000) remainder = 16000;
 
-                            lastChunk = new byte[reminder];
+                            lastChunk = new byte[remainder];
                             file.Read(lastChunk, 0, lastChunk.Length);
                         }
                         else
