@@ -586,7 +586,7 @@ namespace SecurityToolkit
 
                 // StartRecord may stop capture, which clears monitoring; the flag is restored
                 // afterwards so an auto-triggered recording keeps detection running.
-                bool backuOldMonitorActivities = this._isMonitoringActivity;
+                bool backupOldMonitorActivities = this._isMonitoringActivity;
                 _curRecStartdate = DateTime.Now;
                 this.IsPaused = false;
 
@@ -602,7 +602,6 @@ namespace SecurityToolkit
                 }
                 else
                 {
-                    // The capture source must be stopped before the file sink is attached
                     if (IsCapturing) //The capture source must be stopped before the file sink is attached
                     {
                         StopCapture(false);
@@ -631,7 +630,7 @@ namespace SecurityToolkit
 
                 }
 
-                _isMonitoringActivity = backuOldMonitorActivities;
+                _isMonitoringActivity = backupOldMonitorActivities;
                 ResetFlags();
                 // Restarting capture begins writing to the file sink, or feeding the audio sink.
                 StartCapture(vidFormat, auFormat, true);
